@@ -1,0 +1,55 @@
+/*
+ * Describes how the MCDU screen is read for this family: a grid of one byte per cell, a colour
+ * palette, a table mapping lowercase letters to symbols, and an A340 export whose two units read
+ * from different variable prefixes.
+ */
+namespace TouchMcdu.Sdk.Airbus;
+
+using TouchMcdu.Sdk;
+
+/// <summary>
+/// INI/IFlyByWire-family MCDU screen export: 24 columns by 14 rows of single-byte text, with lowercase letters
+/// standing for the MCDU's special glyphs. The A340 export is gated by the <c>INI_MCDU_OPTION</c> variable.
+/// </summary>
+public static class IniAirbusMcduExport
+{
+    /// <summary>
+    /// Twenty-four columns by fourteen rows at one byte each gives 336 bytes per screen.
+    /// GlyphColours lists the colours in a different order from the ScreenColour declaration.
+    /// </summary>
+    public static McduExportFormat Format { get; } = new(
+        Columns: 24,
+        Rows: 14,
+        ByteStride: 1,
+        GlyphColours: new[]
+        {
+            ScreenColour.White,
+            ScreenColour.Cyan,
+            ScreenColour.Amber,
+            ScreenColour.Green,
+            ScreenColour.Grey,
+            ScreenColour.Red,
+            ScreenColour.Yellow,
+            ScreenColour.Magenta,
+        },
+        Glyphs: new Dictionary<char, string>
+        {
+            ['a'] = "←",
+            ['b'] = "→",
+            ['e'] = "↑",
+            ['f'] = "↓",
+            ['d'] = "°",
+            ['o'] = "□",
+            ['c'] = "Δ",
+            ['p'] = "■",
+        });
+
+    /// <summary>A340 MCDU export for units 1 and 2.</summary>
+    public static McduExport A340 { get; } = new(
+        Prefixes: new Dictionary<int, string> { [1] = "A340MCDU", [2] = "iniAirbusMCDU_2" },
+        Format: Format)
+    {
+        // Ties the export to the INI_MCDU_OPTION variable together with the value 1.
+        Switch = new McduExportSwitch(new LVarReading("INI_MCDU_OPTION"), 1d),
+    };
+}

@@ -3,7 +3,7 @@
  */
 namespace TouchMcdu.Sdk;
 
-public readonly record struct BezelRect(double X, double Y, double Width, double Height)
+public record struct BezelRect(double X, double Y, double Width, double Height)
 {
     public double Right => X + Width;
     public double Bottom => Y + Height;

@@ -21,6 +21,6 @@ public interface IMirrorWindow
     /// </summary>
     bool SetDrawingArea(nint window, int width, int height);
 
-    /// <summary>The screen exactly as the monitor draws it.</summary>
-    ScreenFrame Capture(nint window);
+    /// <summary>The screen exactly as the monitor draws it; null when it can't be captured.</summary>
+    ScreenFrame? Capture(nint window);
 }

@@ -361,12 +361,12 @@ public sealed class MirrorLink : IMirrorLink
 			var page = pages.MaxBy(s => s.Id);
 
 			next = new MirrorLinkState(
-				Connected: toolbars.Count > 0,
+				ToolbarConnected: toolbars.Count > 0,
 				ToolbarVersion: toolbars.Count > 0 ? toolbars[^1].Version : null,
-				Present: toolbars.Any(s => s.Button == true) ? true
+				ButtonInToolbar: toolbars.Any(s => s.Button == true) ? true
 					: toolbars.Any(s => s.Button == false) ? false : null,
 				PageConnected: pages.Count > 0,
-				PanelActive: pages.Any(s => s.PanelActive),
+				PanelOpen: pages.Any(s => s.PanelActive),
 				PanelInWindow: pages.Any(s => s.PanelInWindow),
 				Probed: page?.Probed,
 				Shown: page?.Shown);

@@ -386,6 +386,114 @@ public sealed partial class MirrorScreenMonitor : BackgroundService, IHostedLife
 
     public Task StoppedAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 
+    /// <summary>
+    /// One pass of the watch: follows the flight and the Mirror's window, keeps the window off the
+    /// monitors at the reading size, opens the Mirror while a unit is wanted, reads it and
+    /// publishes both units. True while a window is watched or the Mirror is wanted, so the next
+    /// pass comes after GuardInterval rather than IdleInterval.
+    /// </summary>
+    private bool Tick(DateTimeOffset now)
+    {
+        var link = _link.Current;
+        var simUp = _sim.State == SimConnectionState.Connected;
+        if (_simWasUp && !simUp)
+        {
+            _reading.NewSimSession();
+        }
+
+        _simWasUp = simUp;
+        var flight = _sim.Flight;
+        if (flight is { } current && current != _flight)
+        {
+            NewFlight(current);
+        }
+
+        var entry = DetectedProfile();
+        var definition = entry?.Profile.ScreenReading;
+        HashSet<int> demand, pictureDemand;
+        lock (_gate)
+        {
+            demand = _demand;
+            pictureDemand = _pictureDemand;
+        }
+
+        var wanted = demand.Count > 0 && definition is not null && flight is not null;
+
+        // A new window is watched from when it appears; a window gone before its page said the
+        // Mirror was open, after the bridge asked for it, was thrown away by the sim.
+        var handle = _windows.Find();
+        if (_window is { } gone && gone.Handle != handle)
+        {
+            if (gone.Asked && !gone.Settled)
+            {
+                ThrownAway(now);
+                _lastOpenAskAt = null;
+            }
+
+            _window = null;
+            _reading.Forget();
+        }
+
+        if (handle is { } found && _window is null)
+        {
+            _window = new Watched(found, now) { Asked = _openAskedAt is not null };
+            WatchForLoop(now);
+        }
+
+        _mirrorUp = _window is not null;
+        FollowLoop(now);
+
+        if (_window is { } w && now - w.AppearedAt >= CreationGrace && _windows.Place(w.Handle) is { } place)
+        {
+            if (place.OnAMonitor)
+            {
+                KeepOff(w, place, now);
+            }
+            else
+            {
+                // Parked: a later pull back onto a monitor starts a fresh move.
+                w.OffScreenAt = now;
+                w.MovedAt = null;
+                KeepSize(w, place, now);
+            }
+
+            w.Last = place;
+            w.Settled |= link.PanelOpen;
+            if (wanted && !w.GuardClosed)
+            {
+                LearnUnits(now);
+                _reading.Step(now, w.Handle, place, definition!, captainOnHigherView: false, demand, pictureDemand.Count > 0);
+            }
+        }
+
+        // The page says the Mirror is open: the bridge's open is answered and spent for the flight.
+        if (_openAskedAt is not null && link.PanelOpen)
+        {
+            _openAskedAt = null;
+            _openedThisFlight = true;
+        }
+
+        if (wanted && _window is null && !link.PanelOpen && link.ToolbarConnected && _loop is null
+            && !_guardClosedThisFlight && !OpenUsed && now - _thrownAwayAt >= ReopenAfter
+            && (_lastOpenAskAt is not { } asked || now - asked >= OpenRetry))
+        {
+            var request = _link.Open();
+            if (request is not null)
+            {
+                _log.LogInformation("Open: MCDU {Units} wanted; asking {To} to open the Mirror", string.Join(" and ", demand.Order()), request.To);
+                _openAskedAt = _lastOpenAskAt = now;
+            }
+        }
+
+        MoveDockedToItsWindow(wanted, link, now);
+        WarnIfUnrecognised(link, now);
+        Publish(entry, definition, flight, link, now, pictureDemand);
+        return _window is not null || wanted;
+    }
+
+    /// <summary>Whether the sim was connected on the last pass.</summary>
+    private bool _simWasUp;
+
     private void NewFlight(int flight)
     {
         // Logs only when the old flight had spent its open, had a guard close or threw opens away,
@@ -840,7 +948,7 @@ public sealed partial class MirrorScreenMonitor : BackgroundService, IHostedLife
                 : new ScreenState(unit, Compute(entry, definition, flight, link, now), []);
             // A picture is taken only for an Ok screen a client asked a picture for; any other
             // case gives null, which removes the stored picture.
-            var frame = reading && state.Status == ScreenStatus.Ok && pictureDemand.Contains(unit)
+            var frame = reading && state.Status == ScreenStatus.Reading && pictureDemand.Contains(unit)
                 ? _reading.PictureOf(unit)
                 : null;
             bool valueChanged, pictureChanged;

@@ -35,7 +35,7 @@ public sealed class NoMirrorWindow : IMirrorWindow
     /// </summary>
     public nint? Find() => null;
     public MirrorWindowPlace? Place(nint window) => null;
-    public (int Left, int Top) MoveOffScreen(nint window) => (0, 0);
+    public (int X, int Y) MoveOffScreen(nint window) => (0, 0);
     public bool SetDrawingArea(nint window, int width, int height) => false;
     public TouchMcdu.Bridge.Core.Screen.ScreenFrame? Capture(nint window) => null;
 }

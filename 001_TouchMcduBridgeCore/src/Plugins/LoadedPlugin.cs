@@ -12,7 +12,7 @@ namespace TouchMcdu.Bridge.Core.Plugins;
 /// Whether it gets used is decided here, not by the plugin: a lapsed licence switches
 /// every one of its profiles off.
 /// </summary>
-public sealed record LoadedPlugin(IMcduPlugin Plugin, string Source, LicenseStatus License)
+public sealed record LoadedPlugin(IMcduPlugin Plugin, string? Source, LicenseStatus License)
 {
     public PluginInfo Info => Plugin.Info;
     public bool Enabled => License.IsValid;

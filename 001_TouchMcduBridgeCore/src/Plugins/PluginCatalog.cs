@@ -226,6 +226,12 @@ internal sealed partial class PluginLoadContext : AssemblyLoadContext
     /// </summary>
     private readonly AssemblyDependencyResolver _resolver;
 
+    /// <summary>A context for the plugin DLL at <paramref name="pluginPath"/>, resolving from its folder.</summary>
+    public PluginLoadContext(string pluginPath) : base(Path.GetFileNameWithoutExtension(pluginPath))
+    {
+        _resolver = new AssemblyDependencyResolver(pluginPath);
+    }
+
     /// <summary>
     /// Returning null hands the request to the default context. That happens for the SDK, so both
     /// sides share one copy of its types, and for any name the resolver can't place.

@@ -293,7 +293,7 @@ public sealed class ClientHub : IDisposable
 
             // The picture flag still comes back true, but SendNewestPictureAsync sends nothing
             // while the status isn't ok.
-            if (state.Status != ScreenStatus.Ok)
+            if (state.Status != ScreenStatus.Reading)
             {
                 session.ForgetPicture(); // Its page may reappear; it must send again.
             }
@@ -341,7 +341,7 @@ public sealed class ClientHub : IDisposable
         int unit = screen.Unit;
 
         // A picture goes out only while the screen is ok.
-        ScreenFrame? picture = _screens.Current(screen).Status == ScreenStatus.Ok
+        ScreenFrame? picture = _screens.Current(screen).Status == ScreenStatus.Reading
             ? _screens.Picture(screen)
             : null;
         if (picture is null)
@@ -384,7 +384,7 @@ public sealed class ClientHub : IDisposable
     }
 
     /// <summary>
-    /// Routes one key message. A key that is not accepted is answered with its result.
+    /// Routes one key message and answers with its result.
     /// </summary>
     private async Task HandleKeyAsync(Session session, ClientMessage message, CancellationToken cancellationToken)
     {
@@ -414,9 +414,8 @@ public sealed class ClientHub : IDisposable
             message.Id!,
             message.Phase == "down" ? KeyPhase.Down : KeyPhase.Up,
             unit);
-        // Only accepted or repeated downs are recorded; an up removes the entry whatever the
-        // router answered.
-        if (message.Phase == "down" && result is KeyRouteResult.Accepted or KeyRouteResult.Repeat)
+        // Only sent downs are recorded; an up removes the entry whatever the router answered.
+        if (message.Phase == "down" && result is KeyRouteResult.Sent)
         {
             // Only the key matters here; pressing the same key twice keeps a single entry.
             session.Held[held] = 0;
@@ -426,9 +425,7 @@ public sealed class ClientHub : IDisposable
             session.Held.TryRemove(held, out _);
         }
 
-        // Accepted and repeated keys get no reply; every other result is echoed with the key id
-        // and phase.
-        if (result is not (KeyRouteResult.Accepted or KeyRouteResult.Repeat))
+        // Every result is echoed with the key id and phase.
         {
             string response = JsonSerializer.Serialize(
                 new KeyResultMessage(message.Id!, message.Phase!, Protocol.ResultName(result)),

@@ -16,8 +16,8 @@ public static class IniAirbusAnnunciators
 
     public static IReadOnlyList<AnnunciatorLight> A32x { get; } = new[]
     {
-        new AnnunciatorLight(Name: "FAIL", LightVariable: Prefix + "FAIL"),
-        new AnnunciatorLight(Name: "FM", LightVariable: Prefix + "FM"),
-        new AnnunciatorLight(Name: "MCDU_MENU", LightVariable: Prefix + "MCDU"),
+        new AnnunciatorLight(Id: "FAIL", LVar: Prefix + "FAIL"),
+        new AnnunciatorLight(Id: "FM", LVar: Prefix + "FM"),
+        new AnnunciatorLight(Id: "MCDU_MENU", LVar: Prefix + "MCDU"),
     };
 }

@@ -19,11 +19,11 @@ public static class IniAirbusBindings
     /// </summary>
     private static readonly Dictionary<string, string> Renames = new(StringComparer.Ordinal)
     {
-        [McduKey.Fpln] = "FPLAN",
-        [McduKey.SecFpln] = "SEC",
+        [McduKey.FPln] = "FPLAN",
+        [McduKey.SecFPln] = "SEC",
         [McduKey.Up] = "UARROW",
         [McduKey.Dot] = "DECIMAL",
-        [McduKey.Sp] = "SPACE",
+        [McduKey.Space] = "SPACE",
         [McduKey.Ovfy] = "OVERFLY",
         [McduKey.PlusMinus] = "PLUS",
     };
@@ -36,8 +36,8 @@ public static class IniAirbusBindings
         // Every key bound here sets 1 on press and has no release action.
         void Press(string key) =>
             map[key] = new KeyBinding(
-                Press: new LVarSet(Prefix + Renames.GetValueOrDefault(key, key), 1d),
-                Release: null);
+                OnPress: new LVarSet(Prefix + Renames.GetValueOrDefault(key, key), 1d),
+                OnRelease: null);
 
         foreach (var lsk in McduKey.LineSelectKeys)
         {
@@ -51,12 +51,12 @@ public static class IniAirbusBindings
             McduKey.Perf,
             McduKey.Init,
             McduKey.Data,
-            McduKey.Fpln,
-            McduKey.Radnav,
-            McduKey.Fuel,
-            McduKey.SecFpln,
-            McduKey.Atc,
-            McduKey.Menu,
+            McduKey.FPln,
+            McduKey.RadNav,
+            McduKey.FuelPred,
+            McduKey.SecFPln,
+            McduKey.AtcComm,
+            McduKey.McduMenu,
             McduKey.Airport,
             McduKey.Prev,
             McduKey.Next,
@@ -64,7 +64,7 @@ public static class IniAirbusBindings
             McduKey.Down,
             McduKey.Dot,
             McduKey.Slash,
-            McduKey.Sp,
+            McduKey.Space,
             McduKey.Ovfy,
             McduKey.PlusMinus,
             McduKey.Enter,
@@ -86,16 +86,16 @@ public static class IniAirbusBindings
         // CLR is set back to 0 on release, so it does not stay held the way the press-only keys
         // do.
         map[McduKey.Clr] = new KeyBinding(
-            Press: new LVarSet(Prefix + "CLR", 1d),
-            Release: new LVarSet(Prefix + "CLR", 0d));
+            OnPress: new LVarSet(Prefix + "CLR", 1d),
+            OnRelease: new LVarSet(Prefix + "CLR", 0d));
         // BRT and DIM share one switch that rests at 1. BRT drives it to 0 and DIM to 2 while
         // pressed, and both return it to 1 on release.
         map[McduKey.Brt] = new KeyBinding(
-            Press: new LVarSet(Prefix + "BRT_SWITCH", 0d),
-            Release: new LVarSet(Prefix + "BRT_SWITCH", 1d));
+            OnPress: new LVarSet(Prefix + "BRT_SWITCH", 0d),
+            OnRelease: new LVarSet(Prefix + "BRT_SWITCH", 1d));
         map[McduKey.Dim] = new KeyBinding(
-            Press: new LVarSet(Prefix + "BRT_SWITCH", 2d),
-            Release: new LVarSet(Prefix + "BRT_SWITCH", 1d));
+            OnPress: new LVarSet(Prefix + "BRT_SWITCH", 2d),
+            OnRelease: new LVarSet(Prefix + "BRT_SWITCH", 1d));
 
         return map;
     }

@@ -25,7 +25,7 @@ public readonly record struct KeyGrid(
     double Width,
     double Height,
     double PitchX,
-    double PitchY)
+    double PitchY = 0)
 {
     /// <summary>The visible cap <see cref="BezelRect"/> at (<paramref name="column"/>,
     /// <paramref name="row"/>).</summary>
@@ -95,4 +95,4 @@ public readonly record struct Screw(
 /// <param name="X">Panel X at the rounded corner (mm).</param>
 /// <param name="Y">Panel Y at the rounded corner (mm).</param>
 /// <param name="R">Fillet radius (mm).</param>
-public readonly record struct Corner(double X, double Y, double R = 0);
+public record struct Corner(double X, double Y, double R = 0);

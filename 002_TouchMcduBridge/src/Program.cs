@@ -16,8 +16,12 @@ using TouchMcdu.Bridge.Core.Plugins;
 using TouchMcdu.Bridge.Core.Routing;
 using TouchMcdu.Bridge.Core.Screen;
 using TouchMcdu.Bridge.Core.Sim;
+using TouchMcdu.Bridge.Core.Licensing;
 using TouchMcdu.Bridge.Core.Web;
+using TouchMcdu.Bridge.Sim;
+#if TRAY
 using TouchMcdu.Bridge.Tray;
+#endif
 
 namespace TouchMcdu.Bridge;
 
@@ -76,4 +80,61 @@ internal sealed record BridgeRuntime(
     public ScreenMonitor Screens => App.Services.GetRequiredService<ScreenMonitor>();
     public MirrorLink Mirror => App.Services.GetRequiredService<MirrorLink>();
     public ILoggerFactory Logs => App.Services.GetRequiredService<ILoggerFactory>();
+}
+
+/// <summary>The start: settings, logs and plug-ins, then the web host on the chosen simulator link.</summary>
+internal static class Program
+{
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        var line = CommandLine.Parse(args);
+        var migration = DataFolderMigration.Migrate(AppPaths.LegacyDataDirectory, AppPaths.DataDirectory);
+        var settings = new SettingsStore(AppPaths.SettingsFile);
+        var port = line.Port ?? settings.Load().Port;
+        var fileLogs = new FileLoggerProvider(AppPaths.LogDirectory);
+        using var startLogs = LoggerFactory.Create(b => b.AddProvider(fileLogs).AddConsole());
+        var log = startLogs.CreateLogger("TouchMcdu.Bridge");
+        log.LogInformation("Data folder: {Outcome} {Error}", migration.Outcome, migration.Error);
+
+        // The licence check stays in force: a plug-in that isn't free loads disabled.
+        var catalog = PluginCatalog.LoadAsync(
+            [Path.Combine(AppContext.BaseDirectory, "plugins"), AppPaths.UserPluginDirectory],
+            [], new FreeOnlyLicenseProvider(), new PluginHost(log), log).GetAwaiter().GetResult();
+
+        var version = typeof(Program).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
+        var options = new BridgeOptions(port, Path.Combine(AppContext.BaseDirectory, "wwwroot"), line.DevReferenceDirectory);
+        var app = BridgeHost.Build(options, new BridgeInfo(version), catalog, services =>
+        {
+            if (line.FakeSim)
+            {
+                services.AddSingleton<FakeSimConnection>();
+                services.AddSingleton<ISimConnection>(sp =>
+                {
+                    var fake = sp.GetRequiredService<FakeSimConnection>();
+                    fake.SetState(SimConnectionState.Connected);
+                    if (line.FakeAircraft is { } title) fake.SetAircraft(new AircraftInfo("", title));
+                    fake.StartFlight();
+                    return fake;
+                });
+            }
+            else
+            {
+                services.AddSingleton<SimConnectService>();
+                services.AddHostedService(sp => sp.GetRequiredService<SimConnectService>());
+                services.AddSingleton<ISimConnection>(sp => sp.GetRequiredService<SimConnectService>());
+            }
+        }, builder => builder.Logging.AddProvider(fileLogs));
+
+        var runtime = new BridgeRuntime(app, port, version, settings, line.FakeSim);
+#if TRAY
+        app.Start();
+        Application.EnableVisualStyles();
+        Application.Run(new TrayContext(runtime, line.StartInTray, line.OpenWindow || settings.Load().OpenWindowOnStart));
+        app.StopAsync().GetAwaiter().GetResult();
+#else
+        log.LogInformation("TouchMCDU {Version} on http://localhost:{Port}/ ({Sim})", runtime.Version, runtime.Port, runtime.FakeSim ? "fake sim" : "SimConnect");
+        app.Run();
+#endif
+    }
 }

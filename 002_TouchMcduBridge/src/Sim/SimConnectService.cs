@@ -1160,6 +1160,11 @@ internal sealed partial class SimConnectService : BackgroundService, ISimConnect
         SimStop,
     }
 
+    /// <summary>Client data ids, all dynamic: from FirstClientDataId.</summary>
+    private enum ClientDataId : uint
+    {
+    }
+
     private enum Req : uint
     {
         AircraftLoaded = 1,

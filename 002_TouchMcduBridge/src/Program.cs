@@ -8,6 +8,7 @@
 using System.Net.NetworkInformation;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using TouchMcdu.Bridge.Core;
 using TouchMcdu.Bridge.Core.Hosting;

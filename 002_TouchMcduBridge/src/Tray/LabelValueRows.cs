@@ -88,9 +88,9 @@ internal sealed class LabelValueRows : Control
         var y = 0;
         foreach (var (row, height) in _rows.Zip(Heights(label, Width)))
         {
-            TextRenderer.DrawText(g, row.Label, Font, new(0, y, label, height),
+            TextRenderer.DrawText(g, row.Label, Font, new Rectangle(0, y, label, height),
                 Brand.Current.Muted, OneLine | TextFormatFlags.EndEllipsis);
-            TextRenderer.DrawText(g, row.Text, Font, new(valueX, y, Math.Max(1, Width - valueX), height),
+            TextRenderer.DrawText(g, row.Text, Font, new Rectangle(valueX, y, Math.Max(1, Width - valueX), height),
                 row.Color, Wrapped);
             y += height + RowGap;
         }

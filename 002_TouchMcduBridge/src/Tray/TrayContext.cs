@@ -41,7 +41,7 @@ internal sealed class TrayContext : ApplicationContext
         // through Change.
         _localWindow = new LocalMcduWindow(runtime, _icon, settings.LocalWindowLayer, _keyboard);
 
-        var menu = new ContextMenuStrip();
+        var menu = new ContextMenuStrip { Renderer = new BrandMenuRenderer() };
 
         var open = new ToolStripMenuItem("Status window", null, (_, _) => ShowStatus());
         open.Font = new Font(menu.Font, FontStyle.Bold);

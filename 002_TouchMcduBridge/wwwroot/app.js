@@ -1,4 +1,5 @@
 // The tablet's MCDU: picks a profile, draws its bezel, sends key frames on /ws and draws the screen frames.
+// The screen area is "display": the bezel SVG holds its own element with the id "screen".
 "use strict";
 const $ = id => document.getElementById(id);
 let ws, profiles = [], detail = null, fontSize = 16;
@@ -31,7 +32,7 @@ async function loadProfile(id) {
   detail = await (await fetch(`/api/profiles/${encodeURIComponent(id)}`)).json();
   $("bezel").innerHTML = await (await fetch(`/api/profiles/${encodeURIComponent(id)}/bezel.svg`)).text();
   document.documentElement.style.setProperty("--aspect", detail.width / detail.height);
-  const s = detail.screen, box = $("screen").style;
+  const s = detail.screen, box = $("display").style;
   box.left = 100 * s.x / detail.width + "%";
   box.top = 100 * s.y / detail.height + "%";
   box.width = 100 * s.width / detail.width + "%";
@@ -41,14 +42,14 @@ async function loadProfile(id) {
 }
 
 function resize() {
-  const screen = $("screen");
+  const screen = $("display");
   fontSize = screen.clientHeight / 14 * 0.9;
   screen.style.fontSize = fontSize + "px";
 }
 
 function drawScreen(message) {
   if (message.unit !== choice().unit) return;
-  const screen = $("screen");
+  const screen = $("display");
   if (message.status !== "reading") {
     screen.innerHTML = `<span class="status">${message.status.replace(/-/g, " ")}</span>`;
     return;
@@ -114,5 +115,5 @@ addEventListener("pointerup", () => {
 $("profile").addEventListener("change", () => loadProfile($("profile").value));
 $("unit").addEventListener("change", askScreen);
 $("source").addEventListener("change", askScreen);
-addEventListener("resize", resize);
+new ResizeObserver(resize).observe($("display"));
 connect();

@@ -1,0 +1,121 @@
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using TouchMcdu.Bridge.Core.Hosting;
+using TouchMcdu.Bridge.Core.Licensing;
+using TouchMcdu.Bridge.Core.LocalWindow;
+using TouchMcdu.Bridge.Core.Mirror;
+using TouchMcdu.Bridge.Core.Plugins;
+using TouchMcdu.Bridge.Core.Routing;
+using TouchMcdu.Bridge.Core.Screen;
+using TouchMcdu.Bridge.Core.Sim;
+using TouchMcdu.Bridge.Core.Status;
+using TouchMcdu.Bridge.Core.Web;
+using TouchMcdu.Sdk;
+
+namespace TouchMcdu.Tests;
+
+/// <summary>The rules the host's jobs rest on, through the Core's own classes.</summary>
+public sealed class CoreRulesTests
+{
+    [Fact]
+    public async Task Key_router_says_why_a_key_was_not_sent()
+    {
+        var catalog = await PluginCatalog.LoadAsync([], [new BridgeHostTests.TestPlugin("free", PluginLicense.Free)],
+            new FreeOnlyLicenseProvider(), new PluginHost(NullLogger.Instance), NullLogger.Instance);
+        var sim = new FakeSimConnection(NullLogger<FakeSimConnection>.Instance);
+        var router = new KeyRouter(catalog, sim, NullLogger<KeyRouter>.Instance);
+
+        // No aircraft loaded, so "auto" finds no profile.
+        Assert.Equal(KeyRouteResult.NoProfile, router.Route(KeyRouter.AutoProfile, "CLR", KeyPhase.Down, 1));
+        Assert.Equal(KeyRouteResult.UnknownProfile, router.Route("nope", "CLR", KeyPhase.Down, 1));
+        Assert.Equal(KeyRouteResult.InvalidUnit, router.Route("free-a340", "CLR", KeyPhase.Down, 3));
+        Assert.Equal(KeyRouteResult.SimDisconnected, router.Route("free-a340", "CLR", KeyPhase.Down, 1));
+        sim.SetState(SimConnectionState.Connected);
+        // A line select key has no release edge in these bindings.
+        Assert.Equal(KeyRouteResult.NothingToDo, router.Route("free-a340", "LSK1L", KeyPhase.Up, 1));
+        Assert.Equal(KeyRouteResult.Sent, router.Route("free-a340", "CLR", KeyPhase.Down, 2));
+        Assert.Equal("sim-disconnected", Protocol.ResultName(KeyRouteResult.SimDisconnected));
+    }
+
+    private static ClientMessage Screen(string source, int? unit) => new("screen", null, null, unit, null, source);
+
+    [Fact]
+    public void Screen_requests_take_unit_1_or_2_and_a_known_source()
+    {
+        Assert.Equal(new ScreenRequest(2, ScreenMethod.Native), Protocol.ScreenRequestOf(Screen("popout", 2)));
+        Assert.Equal(new ScreenRequest(1, ScreenMethod.Mirror), Protocol.ScreenRequestOf(Screen("mirror", 1)));
+        Assert.Null(Protocol.ScreenRequestOf(Screen("mirror", 3)));
+        Assert.Null(Protocol.ScreenRequestOf(Screen("camera", 1)));
+        Assert.Null(Protocol.ScreenRequestOf(Screen("native", null)));
+    }
+
+    private static StatusSnapshot Status(SimConnectionState sim, MirrorPackageStatus? package, MirrorLinkState link, AircraftInfo? aircraft = null) =>
+        StatusSnapshot.Take(new StatusInputs(sim, false, aircraft, null, link, package!, [], 8320));
+
+    [Fact]
+    public void Status_tones_follow_the_sim_and_the_mirror_package()
+    {
+        var down = new MirrorLinkState(false, null, null);
+        var waiting = Status(SimConnectionState.Disconnected, null, down);
+        Assert.Equal(new StatusRow(StatusSnapshot.SimStage, StatusTone.Warn, "waiting"), Assert.Single(waiting.Stages));
+        Assert.Equal(("—", "—"), (waiting.Aircraft, waiting.Profile));
+        Assert.Null(waiting.Package);
+
+        var installed = new MirrorPackageStatus("C:/Community", new Version(1, 2), true, new Version(1, 2), 8080);
+        var notLoaded = Status(SimConnectionState.Disconnected, installed, down);
+        Assert.Equal(StatusTone.Muted, notLoaded.Stages[1].Tone);
+        Assert.Equal("Wrong port: set for 8080, this bridge uses 8320.", notLoaded.Package.Note);
+        // The same version on another port is offered as a reinstall.
+        Assert.Equal(("Install", true), (notLoaded.Package.Primary, notLoaded.Package.PrimaryEnabled));
+
+        var connected = Status(SimConnectionState.Connected, installed with { InstalledPort = 8320 }, new MirrorLinkState(true, "1.1", false), new AircraftInfo("", "Some jet"));
+        Assert.Equal(new StatusRow(StatusSnapshot.SimStage, StatusTone.Good, "connected"), connected.Stages[0]);
+        Assert.Equal(new StatusRow(StatusSnapshot.MirrorStage, StatusTone.Warn, "no toolbar button"), connected.Stages[1]);
+        Assert.Equal("not supported", connected.Profile);
+        Assert.Equal("Restart MSFS to load 1.2.", connected.Package.Note);
+        Assert.Equal("not installed", Status(SimConnectionState.Connected, installed with { Installed = false }, down).Stages[1].Text);
+    }
+
+    [Fact]
+    public void Data_folder_moves_once_and_keeps_an_existing_new_folder()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        var legacy = Path.Combine(root, "old");
+        var current = Path.Combine(root, "new");
+        Assert.Equal(DataFolderMigrationOutcome.NothingToMove, DataFolderMigration.Migrate(legacy, current).Outcome);
+        Directory.CreateDirectory(legacy);
+        File.WriteAllText(Path.Combine(legacy, "settings.json"), "{}");
+        Assert.Equal(DataFolderMigrationOutcome.Moved, DataFolderMigration.Migrate(legacy, current).Outcome);
+        Assert.True(File.Exists(Path.Combine(current, "settings.json")));
+        Directory.CreateDirectory(legacy);
+        Assert.Equal(DataFolderMigrationOutcome.AlreadyThere, DataFolderMigration.Migrate(legacy, current).Outcome);
+    }
+
+    [Fact]
+    public void Settings_survive_a_save_fall_back_on_a_bad_file_and_upgrade_the_old_flag()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "data", "settings.json");
+        var store = new SettingsStore(file);
+        store.Save(store.Load() with { Port = 9000, PcKeyboardInput = true });
+        Assert.Equal((9000, true), (store.Load().Port, store.Load().PcKeyboardInput));
+
+        File.WriteAllText(file, "{ not json");
+        Assert.Equal(new BridgeSettings().Port, store.Load().Port);
+        File.WriteAllText(file, """{"keepWindowInBackground": true}""");
+        Assert.Equal(WindowLayer.AlwaysInBackground, store.Load().LocalWindowLayer);
+    }
+
+    [Fact]
+    public void File_logs_are_written_to_the_log_folder()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        using (var provider = new FileLoggerProvider(folder))
+        {
+            provider.CreateLogger("TouchMcdu.Bridge.Test").LogInformation("hello {Who}", "log");
+            provider.CreateLogger("TouchMcdu.Bridge.Test").LogDebug("not written");
+        }
+        var text = string.Concat(Directory.GetFiles(folder).Select(File.ReadAllText));
+        Assert.Contains("hello log", text);
+        Assert.DoesNotContain("not written", text);
+    }
+}

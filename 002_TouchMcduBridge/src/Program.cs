@@ -19,6 +19,7 @@ using TouchMcdu.Bridge.Core.Screen;
 using TouchMcdu.Bridge.Core.Sim;
 using TouchMcdu.Bridge.Core.Licensing;
 using TouchMcdu.Bridge.Core.Web;
+using TouchMcdu.Bridge.Mirror;
 using TouchMcdu.Bridge.Sim;
 #if TRAY
 using TouchMcdu.Bridge.Tray;
@@ -125,6 +126,9 @@ internal static class Program
                 services.AddHostedService(sp => sp.GetRequiredService<SimConnectService>());
                 services.AddSingleton<ISimConnection>(sp => sp.GetRequiredService<SimConnectService>());
             }
+
+            // The Mirror is read from its window on Windows; elsewhere the host's NoMirrorWindow stays.
+            if (OperatingSystem.IsWindows()) services.AddSingleton<IMirrorWindow, Win32MirrorWindow>();
         }, builder => builder.Logging.AddProvider(fileLogs));
 
         var runtime = new BridgeRuntime(app, port, version, settings, line.FakeSim);

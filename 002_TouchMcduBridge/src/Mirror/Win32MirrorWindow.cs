@@ -3,7 +3,7 @@
  * Place reads its frame and drawing (client) area and whether it touches any monitor; MoveOffScreen
  * puts it just right of the virtual desktop; SetDrawingArea resizes the frame so the client area
  * comes out at the size asked; Capture prints the client area, off-screen too, into 24-bit RGB.
- * Every call works in physical pixels (per-monitor DPI awareness for the calling thread), so the
+ * Every call that measures works in physical pixels (per-monitor DPI awareness for the calling thread), so the
  * sizes match what the capture holds.
  */
 using System.Runtime.InteropServices;
@@ -20,7 +20,7 @@ internal sealed class Win32MirrorWindow : IMirrorWindow
     private const uint MonitorDefaultToNull = 0, PwClientOnly = 0x1, PwRenderFullContent = 0x2;
     private static readonly nint PerMonitorAwareV2 = -4;
 
-    public nint? Find() => Dpi(() => FindWindow(null, MirrorPackage.WindowCaption) is var w && w != 0 ? w : (nint?)null);
+    public nint? Find() => FindWindow(null, MirrorPackage.WindowCaption) is var w && w != 0 ? w : null;
 
     public MirrorWindowPlace? Place(nint window) => Dpi(() =>
     {

@@ -118,4 +118,26 @@ public sealed class CoreRulesTests
         Assert.Contains("hello log", text);
         Assert.DoesNotContain("not written", text);
     }
+
+    [Fact]
+    public void Local_window_bar_hit_test_and_layer_rewrite()
+    {
+        var bar = new WindowBar(440, 1.5, 6);
+        Assert.Equal(48, bar.Height);
+        Assert.Equal(new BarHit(BarZone.Off), bar.HitTest(100, 48));
+        Assert.Equal(new BarHit(BarZone.ResizeTopLeft), bar.HitTest(11, 2));
+        Assert.Equal(new BarHit(BarZone.ResizeTop), bar.HitTest(12, 2));
+        Assert.Equal(new BarHit(BarZone.ResizeTopRight), bar.HitTest(439, 5));
+        Assert.Equal(new BarHit(BarZone.Button, BarButton.Close), bar.HitTest(439, 6));
+        Assert.Equal(new BarHit(BarZone.Button, BarButton.Settings), bar.HitTest(440 - 5 * 69, 20));
+        Assert.Equal(new BarHit(BarZone.Caption), bar.HitTest(440 - 5 * 69 - 1, 20));
+
+        // An activation (HWND_TOP) is turned back under or over the other windows; a move that
+        // already goes there, keeps the z-order, or belongs to a normal window passes.
+        Assert.Equal(WindowLayers.Bottom, WindowLayers.Rewrite(WindowLayer.AlwaysInBackground, 0, 0));
+        Assert.Equal(WindowLayers.TopMost, WindowLayers.Rewrite(WindowLayer.AlwaysInForeground, 0, 0));
+        Assert.Null(WindowLayers.Rewrite(WindowLayer.AlwaysInBackground, 0, WindowLayers.Bottom));
+        Assert.Null(WindowLayers.Rewrite(WindowLayer.AlwaysInForeground, WindowLayers.NoZOrder, 0));
+        Assert.Null(WindowLayers.Rewrite(WindowLayer.None, 0, 0));
+    }
 }

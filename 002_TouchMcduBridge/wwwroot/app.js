@@ -115,5 +115,20 @@ addEventListener("pointerup", () => {
 $("profile").addEventListener("change", () => loadProfile($("profile").value));
 $("unit").addEventListener("change", askScreen);
 $("source").addEventListener("change", askScreen);
+// Inside the PC's own window (WebView2) the window's settings come from and go to the window.
+const host = window.chrome && window.chrome.webview;
+if (host) {
+  host.addEventListener("message", event => {
+    const m = event.data;
+    if (m.t !== "options") return;
+    $("layer").value = m.options.layer;
+    $("rememberPosition").checked = m.options.rememberPosition;
+    $("pcKeyboard").checked = m.options.pcKeyboardInput;
+    if (m.open && !$("window").open) $("window").showModal();
+  });
+  $("layer").addEventListener("change", () => host.postMessage({ t: "layer", layer: $("layer").value }));
+  $("rememberPosition").addEventListener("change", () => host.postMessage({ t: "rememberPosition", on: $("rememberPosition").checked }));
+  $("pcKeyboard").addEventListener("change", () => host.postMessage({ t: "pcKeyboard", on: $("pcKeyboard").checked }));
+}
 new ResizeObserver(resize).observe($("display"));
 connect();

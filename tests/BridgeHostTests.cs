@@ -17,7 +17,7 @@ namespace TouchMcdu.Tests;
 /// <summary>The bridge as the program builds it, on a fake sim, over real HTTP and WebSocket on loopback.</summary>
 public sealed class BridgeHostTests : IAsyncLifetime
 {
-    internal sealed class TestPlugin(string id, PluginLicense license) : IMcduPlugin
+    internal sealed class TestPlugin(string id, PluginLicense license, McduScreenReading? reading = null) : IMcduPlugin
     {
         public PluginInfo Info { get; } = new(id, id, new Version(1, 0), "tests", license);
         public IReadOnlyList<AircraftProfile> Profiles { get; } =
@@ -27,7 +27,7 @@ public sealed class BridgeHostTests : IAsyncLifetime
                 Id = id + "-a340", DisplayName = "A340", Match = IniAirbusMatch.For("A340"),
                 Bezel = AirbusMcduBezel.Build(AirbusMcduLayouts.IniA330, AirbusMcduThemes.IniA330),
                 Keys = IniAirbusBindings.Create(), Annunciators = IniAirbusAnnunciators.A32x,
-                Lighting = IniAirbusLighting.A330, McduExport = IniAirbusMcduExport.A340,
+                Lighting = IniAirbusLighting.A330, McduExport = IniAirbusMcduExport.A340, ScreenReading = reading,
             },
         ];
     }
@@ -110,10 +110,10 @@ public sealed class BridgeHostTests : IAsyncLifetime
         await Next(ws, "annunciators");
 
         await Send(ws, """{"t":"key","id":"FPLN","phase":"down","unit":2,"profile":"auto"}""");
-        Assert.Equal("sent", (await Next(ws, "keyResult")).GetProperty("result").GetString());
-        Assert.Contains(new LVarSet("INI_MCDU2_FPLAN", 1), _sim.Received);
         await Send(ws, """{"t":"key","id":"FPLN","phase":"down","unit":1,"profile":"paid-a340"}""");
+        // A sent key gets no reply, so the first reply is the failing key's, after FPLN reached the sim.
         Assert.Equal("profile-disabled", (await Next(ws, "keyResult")).GetProperty("result").GetString());
+        Assert.Contains(new LVarSet("INI_MCDU2_FPLAN", 1), _sim.Received);
         await Send(ws, """{"t":"key","id":"NOPE","phase":"down","unit":1,"profile":"free-a340"}""");
         Assert.Equal("unknown-key", (await Next(ws, "keyResult")).GetProperty("result").GetString());
 

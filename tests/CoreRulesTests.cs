@@ -77,6 +77,17 @@ public sealed class CoreRulesTests
     }
 
     [Fact]
+    public async Task Mirror_package_is_offered_only_by_an_enabled_profile_that_reads_the_mirror()
+    {
+        var reading = new McduScreenReading(1, 1, 1, 1, 0, 0, 1, [1], []);
+        async Task<bool> Offered(PluginLicense license, McduScreenReading? r) => MirrorPackage.IsOffered(await PluginCatalog.LoadAsync(
+            [], [new BridgeHostTests.TestPlugin("p", license, r)], new FreeOnlyLicenseProvider(), new PluginHost(NullLogger.Instance), NullLogger.Instance));
+        Assert.False(await Offered(PluginLicense.Free, null));
+        Assert.False(await Offered(PluginLicense.Payware("x"), reading));
+        Assert.True(await Offered(PluginLicense.Free, reading));
+    }
+
+    [Fact]
     public void Data_folder_moves_once_and_keeps_an_existing_new_folder()
     {
         var root = Directory.CreateTempSubdirectory().FullName;

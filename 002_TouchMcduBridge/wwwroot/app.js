@@ -84,7 +84,8 @@ function connect() {
         if (first || ($("profile").value === "auto" && detected && (!detail || detail.id !== detected)))
           await loadProfile($("profile").value === "auto" ? detected : $("profile").value);
         break;
-      case "keyResult": $("key").textContent = `${m.id} ${m.phase}: ${m.result}`; break;
+      // A release with nothing bound to it is no failure, so it isn't shown.
+      case "keyResult": if (m.result !== "nothing-to-do") $("key").textContent = `${m.id} ${m.phase}: ${m.result}`; break;
       case "screen": drawScreen(m); break;
       case "lighting": applyLighting(m); break;
       case "annunciators": applyAnnunciators(m); break;
@@ -103,6 +104,7 @@ $("bezel").addEventListener("pointerdown", event => {
   if (!id) return;
   event.preventDefault();
   held = { id, ...choice() };
+  $("key").textContent = ""; // Only a key that was not sent is answered; a new press clears the last answer.
   event.target.closest("[data-key]").classList.add("down");
   send({ t: "key", id, phase: "down", unit: held.unit, profile: held.profile });
 });

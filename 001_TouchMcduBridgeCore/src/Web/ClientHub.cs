@@ -384,7 +384,7 @@ public sealed class ClientHub : IDisposable
     }
 
     /// <summary>
-    /// Routes one key message and answers with its result.
+    /// Routes one key message. A key that is not sent is answered with its result.
     /// </summary>
     private async Task HandleKeyAsync(Session session, ClientMessage message, CancellationToken cancellationToken)
     {
@@ -425,7 +425,8 @@ public sealed class ClientHub : IDisposable
             session.Held.TryRemove(held, out _);
         }
 
-        // Every result is echoed with the key id and phase.
+        // Sent keys get no reply; every other result is echoed with the key id and phase.
+        if (result is not KeyRouteResult.Sent)
         {
             string response = JsonSerializer.Serialize(
                 new KeyResultMessage(message.Id!, message.Phase!, Protocol.ResultName(result)),

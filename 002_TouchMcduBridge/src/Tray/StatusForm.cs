@@ -1,9 +1,9 @@
 /*
  * The status window the tray opens. Once a second it reads the bridge into a StatusSnapshot and
- * shows its rows, the aircraft, the profile and the Mirror package block in LabelValueRows. Below
- * them: the address tablets open, with a QR code of it, buttons to open the page in a browser or
- * the local window, to install or remove the Mirror package, to allow the port through the
- * firewall, and the "Start with MSFS" switch. Closing it only hides it; ForceClose ends it.
+ * shows its rows, the aircraft, the profile and, when a plug-in offers the Mirror, the package
+ * block in LabelValueRows. Below them: the address tablets open, with a QR code of it, buttons to
+ * open the page in a browser or the local window, to install or remove the Mirror package (with
+ * the block), to allow the port through the firewall, and the "Start with MSFS" switch. Closing it only hides it; ForceClose ends it.
  */
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
@@ -26,6 +26,7 @@ internal sealed class StatusForm : Form
     private readonly LabelValueRows _rows = new() { LabelColumn = "Aircraft" };
     private readonly Button _packageButton = new() { AutoSize = true };
     private readonly Button _removeButton = new() { AutoSize = true, Text = "Remove Mirror" };
+    private readonly FlowLayoutPanel _packageButtons = new() { AutoSize = true, WrapContents = false };
     private readonly CheckBox _startBox = new() { AutoSize = true, Text = "Start with MSFS" };
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 1000 };
     private readonly string _url;
@@ -66,8 +67,7 @@ internal sealed class StatusForm : Form
 
         var buttons = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
         buttons.Controls.AddRange([browser, local, firewall]);
-        var package = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
-        package.Controls.AddRange([_packageButton, _removeButton]);
+        _packageButtons.Controls.AddRange([_packageButton, _removeButton]);
         var column = new FlowLayoutPanel
         {
             AutoSize = true,
@@ -78,7 +78,7 @@ internal sealed class StatusForm : Form
         column.Controls.AddRange([
             _rows,
             new Label { AutoSize = true, Text = "Open this on your tablet or phone:", ForeColor = Brand.Current.Muted },
-            link, qr, buttons, package, _startBox,
+            link, qr, buttons, _packageButtons, _startBox,
         ]);
         Controls.Add(column);
 
@@ -122,7 +122,7 @@ internal sealed class StatusForm : Form
             .ToList();
         return StatusSnapshot.Take(new StatusInputs(
             sim.State, _runtime.FakeSim, sim.Aircraft, detected?.Profile.DisplayName,
-            _runtime.Mirror.Current, _package.Status(), screens, _runtime.Port));
+            _runtime.Mirror.Current, MirrorPackage.IsOffered(_runtime.Catalog) ? _package.Status() : null, screens, _runtime.Port));
     }
 
     private void Refresh(StatusSnapshot snapshot)
@@ -140,6 +140,8 @@ internal sealed class StatusForm : Form
             if (package.Note is { } note) rows = rows.Append(new LabelValue("", note, Brand.Current.Warn));
             _packageButton.Text = package.Primary + " Mirror";
         }
+        // Without a plug-in that reads the Mirror there is no package block, and no buttons for it.
+        _packageButtons.Visible = snapshot.Package is not null;
         _packageButton.Enabled = snapshot.Package?.PrimaryEnabled ?? false;
         _removeButton.Enabled = snapshot.Package?.RemoveEnabled ?? false;
         _rows.SetRows(rows.ToList());

@@ -130,12 +130,14 @@ internal sealed class LocalMcduForm : Form
         {
             var r = bar.Bounds(button);
             var hot = button == _hot;
+            var close = button == BarButton.Close;
             if (hot)
             {
-                using var fill = new SolidBrush(button == BarButton.Close ? p.Bad : p.UseSystemColors ? p.Accent : Brand.Mix(p.Strip, p.Accent, 0.35f));
+                using var fill = new SolidBrush(p.UseSystemColors ? p.Accent : close ? p.Bad : Brand.Mix(p.Strip, p.Accent, 0.35f));
                 e.Graphics.FillRectangle(fill, r);
             }
-            TextRenderer.DrawText(e.Graphics, Glyph(button), Brand.Icons, r, hot && (p.UseSystemColors || button == BarButton.Close) ? p.OnAccent : p.Text,
+            var glyph = !hot ? p.Text : p.UseSystemColors ? p.OnAccent : close ? p.Bg : p.Text;
+            TextRenderer.DrawText(e.Graphics, Glyph(button), Brand.Icons, r, glyph,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
         }
     }

@@ -3,7 +3,8 @@
  * shows its rows, the aircraft, the profile and, when a plug-in offers the Mirror, the package
  * block in LabelValueRows. Below them: the address tablets open, with a QR code of it, buttons to
  * open the page in a browser or the local window, to install or remove the Mirror package (with
- * the block), to allow the port through the firewall, and the "Start with MSFS" switch. Closing it only hides it; ForceClose ends it.
+ * the block), to allow the port through the firewall, and the "Start with MSFS" switch. Closing it
+ * only hides it; ForceClose ends it.
  */
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;

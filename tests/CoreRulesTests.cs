@@ -87,6 +87,70 @@ public sealed class CoreRulesTests
         Assert.True(await Offered(PluginLicense.Free, reading));
     }
 
+    /// <summary>A Mirror page that answers through <c>Current</c> and counts the probes asked of it.</summary>
+    private sealed class PageLink : IMirrorLink
+    {
+        private static MirrorRequest Sent => new("the Mirror page", Task.CompletedTask);
+        public MirrorLinkState Current { get; set; } = new(true, "1", true, PageConnected: true, PanelOpen: true, PanelInWindow: true);
+        public int Probes { get; private set; }
+        public MirrorRequest Open() => Sent;
+        public MirrorRequest Close() => Sent;
+        public MirrorRequest Stop() => Sent;
+        public MirrorRequest Probe(int id, int limit) { Probes = id; return Sent; }
+        public MirrorRequest Show(int? left, int? right) => Sent;
+        public MirrorRequest Reload() => Sent;
+    }
+
+    /// <summary>A parked Mirror window whose two halves are lit all over.</summary>
+    private sealed class LitWindow(int width, int height) : IMirrorWindow
+    {
+        public nint? Find() => 1;
+        public MirrorWindowPlace? Place(nint window) => null;
+        public (int X, int Y) MoveOffScreen(nint window) => (0, 0);
+        public bool SetDrawingArea(nint window, int w, int h) => true;
+        public ScreenFrame Capture(nint window) => new(2 * width, height, Enumerable.Repeat((byte)255, 6 * width * height).ToArray());
+    }
+
+    [Fact]
+    public void Mirror_reading_reads_the_found_pair_and_waits_before_probing_again_once_it_stops_loading()
+    {
+        var definition = new McduScreenReading(250, 20, 8, 8, 8, 4, 10, [12], [new McduGlyph("A", Enumerable.Repeat((byte)255, 64).ToArray())]);
+        var link = new PageLink();
+        var reading = new MirrorReading(link, new LitWindow(250, 20), NullLogger.Instance);
+        var place = new MirrorWindowPlace(-9000, 0, 900, 400, 900, 400, false);
+        var now = DateTimeOffset.UnixEpoch;
+        void Step(int ms, Func<MirrorLinkState, MirrorLinkState>? page = null)
+        {
+            now += TimeSpan.FromMilliseconds(ms);
+            if (page is not null) link.Current = page(link.Current);
+            reading.Step(now, 1, place, definition, false, new HashSet<int> { 1, 2 }, false);
+        }
+
+        Step(0);
+        Step(10, p => p with { Probed = new(link.Probes, 400, [new(3, 250, 20), new(7, 250, 20), new(9, 10, 10)]) });
+        Step(10);
+        Step(10, p => p with { Shown = new(3, 7) });
+        Step(600);
+        Step(10, p => p with { Shown = new(3, 7, Page: "reloaded") });
+        Step(10);
+        Step(200);
+        Assert.Equal(ScreenStatus.Reading, reading.StateOf(1)?.Status);
+        Assert.Equal(ScreenStatus.Reading, reading.StateOf(2)?.Status);
+
+        // The pair stops loading and the fresh probe finds nothing of the MCDU's size.
+        Step(10, p => p with { Shown = new(3, 7, Failed: true, Page: "reloaded") });
+        Step(10);
+        Step(10, p => p with { Probed = new(link.Probes, 207, []) });
+        Step(10, p => p with { Shown = new(3, 7, Failed: true, Page: "again") });
+        var probes = link.Probes;
+        for (var i = 0; i < 10; i++) Step(100);
+        Assert.Equal(probes, link.Probes);
+        Assert.Equal(ScreenStatus.MirrorNoMcdu, reading.StateOf(1)?.Status);
+        Step(5000);
+        Step(10);
+        Assert.Equal(probes + 1, link.Probes);
+    }
+
     [Fact]
     public void Data_folder_moves_once_and_keeps_an_existing_new_folder()
     {

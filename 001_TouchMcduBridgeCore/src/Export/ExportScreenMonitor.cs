@@ -252,9 +252,14 @@ public sealed class ExportScreenMonitor : IScreenMonitor, IDisposable
     public void Dispose()
     {
         // Detaches the three handlers attached in the constructor, after which no sim event
-        // recomputes or raises Changed.
+        // recomputes or raises Changed, then withdraws the areas and the switch reading watched.
         _sim.Changed -= OnSimChanged;
         _sim.ClientDataChanged -= OnClientDataChanged;
         _sim.ReadingsChanged -= OnReadingsChanged;
+        lock (_watchGate)
+        {
+            _sim.Watch(this, []);
+            _sim.WatchClientData(this, []);
+        }
     }
 }

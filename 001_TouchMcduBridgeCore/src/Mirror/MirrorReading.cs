@@ -324,7 +324,10 @@ internal sealed class MirrorReading(IMirrorLink link, IMirrorWindow windows, ILo
 
 		// Nothing of the MCDU's size: look further up after a while.
 		_extra = Math.Min(_extra + ProbeStep, MaxProbeExtra);
-		// Counted as an ended search so that `StateOf` reports no MCDU.
+		// The pair read before, if any, is dropped with its text, and this counts as an ended
+		// search, so that `StateOf` reports no MCDU.
+		s.Left = s.Right = null;
+		s.Text[0] = s.Text[1] = null;
 		s.Searches++;
 		s.NextSearchAt = now + SearchAgain;
 		_log.LogWarning("Probe: live views 0 to {Limit} hold none of the MCDU's size, {Width}x{Height} ({Ms} ms; found {Found}); probing up to {Next} in {Seconds:0} s",
@@ -522,6 +525,8 @@ internal sealed class MirrorReading(IMirrorLink link, IMirrorWindow windows, ILo
 		else if (shown.Settled && shown.Failed)
 		{
 			_log.LogWarning("Read: live view {Left} or {Right} no longer loads; probing again", s.Left, s.Right?.ToString() ?? "none");
+			// The views are gone, so their last text no longer counts as a reading.
+			s.Text[0] = s.Text[1] = null;
 			Ask(s, Phase.Probe);
 			return;
 		}

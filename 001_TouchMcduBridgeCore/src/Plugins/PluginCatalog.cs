@@ -175,7 +175,8 @@ public sealed class PluginCatalog
                 log.LogInformation("Plugin {Id} {Version} ({License}) with {Count} profile(s)",
                     info.Id, info.Version, status.Description, plugin.Profiles.Count);
             }
-            catch (Exception ex)
+            // A cancelled load is the caller's, not this plugin's, so it goes on to the caller.
+            catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 errors.Add(new(label, ex.Message));
                 log.LogError(ex, "Plugin {Plugin} failed to initialise", label);

@@ -138,7 +138,7 @@ public static class BridgeHost
             catalog.Find(id) is { } entry ? Results.Text(entry.Profile.Bezel.Svg, "image/svg+xml") : Results.NotFound());
 
         // Lists the panels of a GlassOut host (host or host:port; defaults to this PC).
-        app.MapGet("/api/glassout/panels", async (string host, HttpContext ctx, IHttpClientFactory http, ILoggerFactory logs, CancellationToken ct) =>
+        app.MapGet("/api/glassout/panels", async (string? host, HttpContext ctx, IHttpClientFactory http, ILoggerFactory logs, CancellationToken ct) =>
         {
             string target = string.IsNullOrWhiteSpace(host) ? "localhost:8787" : host;
             if (!GlassOut.TryNormalizeHost(target, out string normalized))

@@ -121,11 +121,14 @@ public sealed class ClientHub : IDisposable
         // Every session learns the new client count; lighting and annunciators go only to the
         // newcomer, because the others already received them through the change events.
         Broadcast();
-        await session.SendAsync(LightingJson(), cancellationToken);
-        await session.SendAsync(AnnunciatorsJson(), cancellationToken);
 
         try
         {
+            // Inside the try, so a connection cancelled while these wait their turn is still
+            // removed and closed below.
+            await session.SendAsync(LightingJson(), cancellationToken);
+            await session.SendAsync(AnnunciatorsJson(), cancellationToken);
+
             // One buffer is reused for every read on this connection; ReceiveTextAsync copies each
             // read out of it, so longer messages simply take several reads.
             byte[] buffer = new byte[4096];

@@ -757,11 +757,11 @@ public static class AirbusMcduBezel
             double shift = _l.BrightnessRocker ? _l.RockerLegendShift : 0;
             // BRT's touch area grows 2.5 upward and DIM's 2.5 downward, and neither grows on its
             // other vertical side. On a rocker BRT rounds only its top corners and DIM only its
-            // bottom ones, and the legends move by +shift and −shift times the cap height.
+            // bottom ones, and the legends move by −shift and +shift times the cap height.
             RectKey("BRT", _l.Brt, new BezelRect(left, _l.Brt.Y - 2.5, _l.Brt.Right + 2.5 - left, _l.Brt.Height + 2.5),
-                cap => Text("BRT", cap.CenterX, cap.CenterY + cap.Height * shift, cap.Height * size), _l.BrightnessRocker ? Corners.Top : Corners.All);
+                cap => Text("BRT", cap.CenterX, cap.CenterY - cap.Height * shift, cap.Height * size), _l.BrightnessRocker ? Corners.Top : Corners.All);
             RectKey("DIM", _l.Dim, new BezelRect(dimLeft, _l.Dim.Y, _l.Dim.Right + 2.5 - dimLeft, _l.Dim.Height + 2.5),
-                cap => Text("DIM", cap.CenterX, cap.CenterY - cap.Height * shift, cap.Height * size), _l.BrightnessRocker ? Corners.Bottom : Corners.All);
+                cap => Text("DIM", cap.CenterX, cap.CenterY + cap.Height * shift, cap.Height * size), _l.BrightnessRocker ? Corners.Bottom : Corners.All);
         }
 
         // --- cluster ----------------------------------------------------------------------------

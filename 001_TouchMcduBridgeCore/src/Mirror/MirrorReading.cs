@@ -324,10 +324,9 @@ internal sealed class MirrorReading(IMirrorLink link, IMirrorWindow windows, ILo
 
 		// Nothing of the MCDU's size: look further up after a while.
 		_extra = Math.Min(_extra + ProbeStep, MaxProbeExtra);
-		// The pair read before, if any, is dropped with its text, and this counts as an ended
-		// search, so that `StateOf` reports no MCDU.
+		// The pair read before, if any, is dropped (`Read` cleared its text on asking for this
+		// probe), and this counts as an ended search, so that `StateOf` reports no MCDU.
 		s.Left = s.Right = null;
-		s.Text[0] = s.Text[1] = null;
 		s.Searches++;
 		s.NextSearchAt = now + SearchAgain;
 		_log.LogWarning("Probe: live views 0 to {Limit} hold none of the MCDU's size, {Width}x{Height} ({Ms} ms; found {Found}); probing up to {Next} in {Seconds:0} s",

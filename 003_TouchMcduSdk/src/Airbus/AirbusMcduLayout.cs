@@ -5,7 +5,6 @@
  * list-typed properties compare by reference, so two layouts built with separate lists of equal
  * contents are unequal.
  */
-using TouchMcdu.Sdk.Geometry;
 
 namespace TouchMcdu.Sdk.Airbus;
 

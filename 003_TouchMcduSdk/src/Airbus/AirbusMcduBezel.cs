@@ -64,28 +64,28 @@ public static class AirbusMcduBezel
     /// </summary>
     private sealed class Builder
     {
-        private readonly AirbusMcduLayout _l;
-        private readonly AirbusMcduTheme _t;
-        private readonly double _s;            // uniform scale, reference length -> viewBox unit
-        private readonly string _p;            // id prefix, unique per variant for the inline sprite
+        private readonly AirbusMcduLayout _layout;
+        private readonly AirbusMcduTheme _theme;
+        private readonly double _scale;            // uniform scale, reference length -> viewBox unit
+        private readonly string _idPrefix;            // id prefix, unique per variant for the inline sprite
         private readonly StringBuilder _sb;    // SVG fragment
-        private readonly List<string> _keys;   // packed cell ids
+        private readonly List<string> _keys;   // key ids, in draw order
         /// <summary>
         /// Cached outline for FramePath, built on first read and then shared by the plate clip, the
         /// frame fill and the three grain passes.
         /// </summary>
         private string _frame;
 
-        public Builder(AirbusMcduLayout l, AirbusMcduTheme t)
+        public Builder(AirbusMcduLayout layout, AirbusMcduTheme theme)
         {
-            _l = l;
-            _t = t;
+            _layout = layout;
+            _theme = theme;
             // Example: a RefWidth of 400 gives a scale of 2.5, so a reference length of 12 is
             // written as 30 viewBox units by N.
-            _s = ViewBoxWidth / _l.RefWidth;
+            _scale = ViewBoxWidth / _layout.RefWidth;
             // The prefix goes on every defs id and on every url(#...) reference built in this
             // class, so the two always match.
-            _p = _t.Name + "-";
+            _idPrefix = _theme.Name + "-";
             _sb = new StringBuilder();
             _keys = new List<string>();
         }
@@ -100,14 +100,14 @@ public static class AirbusMcduBezel
                 // A layout-supplied outline wins; otherwise the body rect's four corners are
                 // listed clockwise on screen (top-left, top-right, bottom-right, bottom-left),
                 // each to be rounded by BodyRadius.
-                if (_l.FrameOutline.Count > 0) return _l.FrameOutline;
+                if (_layout.FrameOutline.Count > 0) return _layout.FrameOutline;
                 BezelRect body = BodyRect;
                 return new[]
                 {
-                    new Corner(body.X, body.Y, _l.BodyRadius),
-                    new Corner(body.Right, body.Y, _l.BodyRadius),
-                    new Corner(body.Right, body.Bottom, _l.BodyRadius),
-                    new Corner(body.X, body.Bottom, _l.BodyRadius),
+                    new Corner(body.X, body.Y, _layout.BodyRadius),
+                    new Corner(body.Right, body.Y, _layout.BodyRadius),
+                    new Corner(body.Right, body.Bottom, _layout.BodyRadius),
+                    new Corner(body.X, body.Bottom, _layout.BodyRadius),
                 };
             }
         }
@@ -116,14 +116,14 @@ public static class AirbusMcduBezel
         {
             // Example: RefWidth 400 and RefHeight 560 give a scale of 2.5 and a viewBox height of
             // 1400; the height is rounded to one decimal before being written.
-            double height = Math.Round(_l.RefHeight * _s, 1);
+            double height = Math.Round(_layout.RefHeight * _scale, 1);
             _sb.Append($"<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 {R(ViewBoxWidth)} {R(height)}\" " +
-                       $"class=\"mcdu-bezel\" data-variant=\"{Esc(_t.Name)}\" data-backlight=\"{Esc(_t.Backlight)}\" data-backlight-glow=\"{Esc(_t.BacklightGlow)}\" " +
-                       $"font-family=\"{Esc(_t.FontFamily)}\" font-weight=\"{_t.LegendWeight}\">");
+                       $"class=\"mcdu-bezel\" data-variant=\"{Esc(_theme.Name)}\" data-backlight=\"{Esc(_theme.Backlight)}\" data-backlight-glow=\"{Esc(_theme.BacklightGlow)}\" " +
+                       $"font-family=\"{Esc(_theme.FontFamily)}\" font-weight=\"{_theme.LegendWeight}\">");
             Defs();
             // The plate layers up to Grain sit in a group clipped to the body rect's rounded
             // outline, and each later call paints over the earlier ones.
-            _sb.Append($"<g clip-path=\"url(#{_p}body-clip)\">");
+            _sb.Append($"<g clip-path=\"url(#{_idPrefix}body-clip)\">");
             Body();
             Rail();
             Frame();
@@ -149,7 +149,7 @@ public static class AirbusMcduBezel
 
             // The screen lived in reference space; the renderer overlays it by positioning against the
             // viewBox, so its box is mapped into viewBox units.
-            var screen = new BezelRect(_l.Screen.X * _s, _l.Screen.Y * _s, _l.Screen.Width * _s, _l.Screen.Height * _s);
+            var screen = new BezelRect(_layout.Screen.X * _scale, _layout.Screen.Y * _scale, _layout.Screen.Width * _scale, _layout.Screen.Height * _scale);
             // Key ids leave in call order: six rows of line-select keys with left before right in
             // each row, the function keys column by column with the top key first, BRT, DIM, the
             // cluster, the alpha grid and the numeric pad.
@@ -171,43 +171,43 @@ public static class AirbusMcduBezel
             // hard dark and light grains. The pattern's 120-unit tile is written in viewBox units,
             // not through N.
             _sb.Append("<defs>")
-               .Append($"<clipPath id=\"{_p}body-clip\"><rect x=\"{N(body.X)}\" y=\"{N(body.Y)}\" width=\"{N(body.Width)}\" height=\"{N(body.Height)}\" rx=\"{N(_l.BodyRadius)}\"/></clipPath>")
-               .Append($"<clipPath id=\"{_p}plate-clip\"><path d=\"{FramePath}\"/></clipPath>")
-               .Append($"<clipPath id=\"{_p}screen-clip\"><{RectGeo(_l.ScreenFrame, _l.ScreenFrameRadius)(0, 0)}/></clipPath>")
+               .Append($"<clipPath id=\"{_idPrefix}body-clip\"><rect x=\"{N(body.X)}\" y=\"{N(body.Y)}\" width=\"{N(body.Width)}\" height=\"{N(body.Height)}\" rx=\"{N(_layout.BodyRadius)}\"/></clipPath>")
+               .Append($"<clipPath id=\"{_idPrefix}plate-clip\"><path d=\"{FramePath}\"/></clipPath>")
+               .Append($"<clipPath id=\"{_idPrefix}screen-clip\"><{RectGeo(_layout.ScreenFrame, _layout.ScreenFrameRadius)(0, 0)}/></clipPath>")
                .Append(Blur("soft", 1.1))
                .Append(Blur("soft-wide", 2.6))
 
                // The inset shadow: an offset, blurred copy of the shape's alpha, kept only along the
                // inner edge and merged over the source.
-               .Append($"<filter id=\"{_p}inset\" x=\"0\" y=\"0\" width=\"1\" height=\"1\" color-interpolation-filters=\"sRGB\">")
+               .Append($"<filter id=\"{_idPrefix}inset\" x=\"0\" y=\"0\" width=\"1\" height=\"1\" color-interpolation-filters=\"sRGB\">")
                .Append($"<feOffset in=\"SourceAlpha\" dx=\"{N(1.2)}\" dy=\"{N(2.2)}\" result=\"o\"/>")
                .Append($"<feGaussianBlur in=\"o\" stdDeviation=\"{N(1.8)}\" result=\"b\"/>")
                .Append("<feComposite in=\"SourceAlpha\" in2=\"b\" operator=\"arithmetic\" k2=\"1\" k3=\"-1\" result=\"edge\"/>")
-               .Append($"<feFlood flood-color=\"#000\" flood-opacity=\"{R(_t.InsetShadow)}\"/>")
+               .Append($"<feFlood flood-color=\"#000\" flood-opacity=\"{R(_theme.InsetShadow)}\"/>")
                .Append("<feComposite in2=\"edge\" operator=\"in\" result=\"shadow\"/>")
                .Append("<feMerge><feMergeNode in=\"SourceGraphic\"/><feMergeNode in=\"shadow\"/></feMerge>")
                .Append("</filter>")
 
                // Fine grey noise for the plate grain.
-               .Append($"<filter id=\"{_p}paint\" x=\"0\" y=\"0\" width=\"1\" height=\"1\" color-interpolation-filters=\"sRGB\">")
+               .Append($"<filter id=\"{_idPrefix}paint\" x=\"0\" y=\"0\" width=\"1\" height=\"1\" color-interpolation-filters=\"sRGB\">")
                .Append("<feTurbulence type=\"fractalNoise\" baseFrequency=\"0.8\" numOctaves=\"3\" seed=\"7\" stitchTiles=\"stitch\"/>")
                .Append("<feColorMatrix type=\"matrix\" values=\"0.33 0.33 0.33 0 0 0.33 0.33 0.33 0 0 0.33 0.33 0.33 0 0 0 0 0 0 1\"/>")
                .Append("</filter>")
 
                // Broad, low-frequency grey noise for the plate mottle.
-               .Append($"<filter id=\"{_p}mottle\" x=\"0\" y=\"0\" width=\"1\" height=\"1\" color-interpolation-filters=\"sRGB\">")
+               .Append($"<filter id=\"{_idPrefix}mottle\" x=\"0\" y=\"0\" width=\"1\" height=\"1\" color-interpolation-filters=\"sRGB\">")
                .Append("<feTurbulence type=\"fractalNoise\" baseFrequency=\"0.045\" numOctaves=\"3\" seed=\"5\" stitchTiles=\"stitch\"/>")
                .Append("<feColorMatrix type=\"matrix\" values=\"0.33 0.33 0.33 0 0 0.33 0.33 0.33 0 0 0.33 0.33 0.33 0 0 0 0 0 0 1\"/>")
                .Append("</filter>")
 
                // Sparse white speckle.
-               .Append($"<filter id=\"{_p}fleck\" x=\"0\" y=\"0\" width=\"1\" height=\"1\" color-interpolation-filters=\"sRGB\">")
+               .Append($"<filter id=\"{_idPrefix}fleck\" x=\"0\" y=\"0\" width=\"1\" height=\"1\" color-interpolation-filters=\"sRGB\">")
                .Append("<feTurbulence type=\"fractalNoise\" baseFrequency=\"0.9\" numOctaves=\"1\" seed=\"3\" stitchTiles=\"stitch\"/>")
                .Append("<feColorMatrix type=\"matrix\" values=\"0 0 0 0 1 0 0 0 0 1 0 0 0 0 1 14 0 0 0 -10\"/>")
                .Append("</filter>")
 
                // The plastic keys: one close, hard, granular noise channel, tiled as a pattern.
-               .Append($"<filter id=\"{_p}plastic-noise\" x=\"0\" y=\"0\" width=\"1\" height=\"1\" color-interpolation-filters=\"sRGB\">")
+               .Append($"<filter id=\"{_idPrefix}plastic-noise\" x=\"0\" y=\"0\" width=\"1\" height=\"1\" color-interpolation-filters=\"sRGB\">")
                .Append("<feTurbulence type=\"fractalNoise\" baseFrequency=\"1.3\" numOctaves=\"2\" seed=\"11\" stitchTiles=\"stitch\"/>")
                .Append("<feColorMatrix type=\"matrix\" values=\"1 0 0 0 0 1 0 0 0 0 1 0 0 0 0 1 0 0 0 0\"/>")
                .Append("<feComponentTransfer>")
@@ -215,8 +215,8 @@ public static class AirbusMcduBezel
                .Append("<feFuncA type=\"table\" tableValues=\"1 0 1\"/>")
                .Append("</feComponentTransfer>")
                .Append("</filter>")
-               .Append($"<pattern id=\"{_p}plastic\" patternUnits=\"userSpaceOnUse\" width=\"120\" height=\"120\">")
-               .Append($"<rect width=\"120\" height=\"120\" filter=\"url(#{_p}plastic-noise)\"/>")
+               .Append($"<pattern id=\"{_idPrefix}plastic\" patternUnits=\"userSpaceOnUse\" width=\"120\" height=\"120\">")
+               .Append($"<rect width=\"120\" height=\"120\" filter=\"url(#{_idPrefix}plastic-noise)\"/>")
                .Append("</pattern>")
                .Append("</defs>");
         }
@@ -226,14 +226,14 @@ public static class AirbusMcduBezel
         /// the shape's bounding box; the deviation is a reference length and passes through N.
         /// </summary>
         private string Blur(string id, double deviation) =>
-            $"<filter id=\"{_p}{id}\" x=\"-40%\" y=\"-40%\" width=\"180%\" height=\"180%\"><feGaussianBlur stdDeviation=\"{N(deviation)}\"/></filter>";
+            $"<filter id=\"{_idPrefix}{id}\" x=\"-40%\" y=\"-40%\" width=\"180%\" height=\"180%\"><feGaussianBlur stdDeviation=\"{N(deviation)}\"/></filter>";
 
         /// <summary>
         /// Example: RefWidth 400, RefHeight 560 and an inset of 4 give a body at (4, 4) sized 392
         /// by 552 in reference units.
         /// </summary>
-        private BezelRect BodyRect => new(_l.BodyInset, _l.BodyInset,
-            _l.RefWidth - 2 * _l.BodyInset, _l.RefHeight - 2 * _l.BodyInset);
+        private BezelRect BodyRect => new(_layout.BodyInset, _layout.BodyInset,
+            _layout.RefWidth - 2 * _layout.BodyInset, _layout.RefHeight - 2 * _layout.BodyInset);
 
         // --- the element stack ------------------------------------------------------------------
 
@@ -263,8 +263,8 @@ public static class AirbusMcduBezel
         {
             // The face is drawn last and covers both copies except where they are shifted out: the
             // shadow shows below the face by down units and the light above it by up units.
-            Draw(geo, Paint("#000", _t.EdgeShadow), 0, down);
-            Draw(geo, Paint(_t.EdgeLight, _t.EdgeLightOpacity), 0, -up);
+            Draw(geo, Paint("#000", _theme.EdgeShadow), 0, down);
+            Draw(geo, Paint(_theme.EdgeLight, _theme.EdgeLightOpacity), 0, -up);
             Draw(geo, Paint(face));
         }
 
@@ -274,14 +274,14 @@ public static class AirbusMcduBezel
             // The order is the reverse of Raised: light shows below the floor and shadow above it.
             // The optional attributes, such as a class or data id, go only on the floor element
             // that carries the inset filter.
-            Draw(geo, Paint(_t.EdgeLight, _t.EdgeLightOpacity), 0, down);
-            Draw(geo, Paint("#000", _t.EdgeShadow), 0, -up);
-            Draw(geo, Paint(floor) + " filter=\"url(#" + _p + "inset)\"" + (attributes == null ? "" : " " + attributes));
+            Draw(geo, Paint(_theme.EdgeLight, _theme.EdgeLightOpacity), 0, down);
+            Draw(geo, Paint("#000", _theme.EdgeShadow), 0, -up);
+            Draw(geo, Paint(floor) + " filter=\"url(#" + _idPrefix + "inset)\"" + (attributes == null ? "" : " " + attributes));
         }
 
         // A soft blurred shadow under an element.
         private void Halo(Geo geo, double opacity, double dy = 0, bool wide = false) =>
-            Draw(geo, $"{Paint("#000", opacity)} filter=\"url(#{_p}{(wide ? "soft-wide" : "soft")})\"", 0, dy);
+            Draw(geo, $"{Paint("#000", opacity)} filter=\"url(#{_idPrefix}{(wide ? "soft-wide" : "soft")})\"", 0, dy);
 
         /// <summary>
         /// Negative radii, which arise when an inset such as radius - 1.4 exceeds a small key
@@ -366,21 +366,21 @@ public static class AirbusMcduBezel
             // Frame and Blocks later paint the plate colour over this rect, so the pocket colour
             // shows only where they leave gaps inside the body clip.
             _sb.Append($"<rect class=\"body\" x=\"{N(body.X)}\" y=\"{N(body.Y)}\" width=\"{N(body.Width)}\" height=\"{N(body.Height)}\" " +
-                       $"rx=\"{N(_l.BodyRadius)}\" fill=\"{_t.Pocket}\"/>");
+                       $"rx=\"{N(_layout.BodyRadius)}\" fill=\"{_theme.Pocket}\"/>");
         }
 
         // The rail: an open rounded path stroked twice, a lit edge offset up-left and the rail itself.
         private void Rail()
         {
             string Stroke(string color, double opacity) =>
-                $"fill=\"none\" stroke=\"{color}\" stroke-opacity=\"{R(opacity)}\" stroke-width=\"{N(_l.RailWidth)}\" stroke-linecap=\"round\"";
+                $"fill=\"none\" stroke=\"{color}\" stroke-opacity=\"{R(opacity)}\" stroke-width=\"{N(_layout.RailWidth)}\" stroke-linecap=\"round\"";
             // A rail needs at least two points to form a segment; with fewer, nothing is drawn.
-            if (_l.Rail.Count < 2) return;
-            var route = PathGeo(RoundedPath(_l.Rail, closed: false));
+            if (_layout.Rail.Count < 2) return;
+            var route = PathGeo(RoundedPath(_layout.Rail, closed: false));
             // The lit copy is stroked first, half a unit left and one unit up, so the rail stroke
             // covers it except along the rail's upper-left side.
-            Draw(route, Stroke(_t.EdgeLight, _t.EdgeLightOpacity), -0.5, -1.0);
-            Draw(route, Stroke(_t.Rail, 1), 0, 0);
+            Draw(route, Stroke(_theme.EdgeLight, _theme.EdgeLightOpacity), -0.5, -1.0);
+            Draw(route, Stroke(_theme.Rail, 1), 0, 0);
         }
 
         // --- the plate edge ---------------------------------------------------------------------
@@ -390,19 +390,19 @@ public static class AirbusMcduBezel
             // The lit copy sits 0.9 left and 1.5 up and shows only past the plate's upper-left
             // rim; the class frame marks the plate fill itself.
             var outline = PathGeo(FramePath);
-            Draw(outline, Paint(_t.EdgeLight, _t.EdgeLightOpacity), -0.9, -1.5);
-            Draw(outline, Paint(_t.Body) + " class=\"frame\"");
+            Draw(outline, Paint(_theme.EdgeLight, _theme.EdgeLightOpacity), -0.9, -1.5);
+            Draw(outline, Paint(_theme.Body) + " class=\"frame\"");
         }
 
         private void Blocks()
         {
             // Blocks get the same lit edge as the frame but no shadow, and RoundedPath rounds each
             // block's corners by their own radii.
-            foreach (IReadOnlyList<Corner> block in _l.Blocks)
+            foreach (IReadOnlyList<Corner> block in _layout.Blocks)
             {
                 var path = PathGeo(RoundedPath(block, closed: true));
-                Draw(path, Paint(_t.EdgeLight, _t.EdgeLightOpacity), -0.9, -1.5);
-                Draw(path, Paint(_t.Body));
+                Draw(path, Paint(_theme.EdgeLight, _theme.EdgeLightOpacity), -0.9, -1.5);
+                Draw(path, Paint(_theme.Body));
             }
         }
 
@@ -411,55 +411,54 @@ public static class AirbusMcduBezel
         private void Island()
         {
             // A closed island needs at least three points; with fewer, nothing is drawn.
-            if (_l.Island.Count < 3) return;
-            var island = PathGeo(RoundedPath(_l.Island, closed: true));
+            if (_layout.Island.Count < 3) return;
+            var island = PathGeo(RoundedPath(_layout.Island, closed: true));
             // Five passes: a blurred shadow, a hard shadow 1.2 down, a lit edge up-left at 80% of
             // the edge-light opacity, the plate-coloured face, and a faint outline stroke at 45%
             // of it.
             Halo(island, 0.7, 1.4);
-            Draw(island, Paint("#000", _t.EdgeShadow), 0, 1.2);
-            Draw(island, Paint(_t.EdgeLight, _t.EdgeLightOpacity * 0.8), -0.4, -0.9);
-            Draw(island, Paint(_t.Body) + " class=\"island\"");
-            Draw(island, $"fill=\"none\" stroke=\"{_t.EdgeLight}\" stroke-opacity=\"{R(_t.EdgeLightOpacity * 0.45)}\" stroke-width=\"{N(1.4)}\"");
+            Draw(island, Paint("#000", _theme.EdgeShadow), 0, 1.2);
+            Draw(island, Paint(_theme.EdgeLight, _theme.EdgeLightOpacity * 0.8), -0.4, -0.9);
+            Draw(island, Paint(_theme.Body) + " class=\"island\"");
+            Draw(island, $"fill=\"none\" stroke=\"{_theme.EdgeLight}\" stroke-opacity=\"{R(_theme.EdgeLightOpacity * 0.45)}\" stroke-width=\"{N(1.4)}\"");
         }
 
         // The display's surround is a recessed window, clipped to the screen frame.
         private void ScreenRecess()
         {
-            BezelRect r = _l.ScreenFrame;
-            BezelRect scr = _l.Screen;
-            Geo frame = RectGeo(r, _l.ScreenFrameRadius);
+            BezelRect r = _layout.ScreenFrame;
+            BezelRect scr = _layout.Screen;
+            Geo frame = RectGeo(r, _layout.ScreenFrameRadius);
             // Everything up to the closing tag is clipped to the screen frame's rounded rect, so
             // the glow shapes below may overshoot it.
-            _sb.Append($"<g clip-path=\"url(#{_p}screen-clip)\">");
-            Draw(frame, Paint(_t.ScreenRecess) + " class=\"screen-frame\"");
+            _sb.Append($"<g clip-path=\"url(#{_idPrefix}screen-clip)\">");
+            Draw(frame, Paint(_theme.ScreenRecess) + " class=\"screen-frame\"");
 
             // The lit slope below the screen, widening toward the frame's bottom edge.
-            double inset = _l.ScreenFrameRadius * (1 - Math.Sqrt(0.5));
+            double inset = _layout.ScreenFrameRadius * (1 - Math.Sqrt(0.5));
             // inset is how far the midpoint of a rounded corner of radius R lies inside its
             // bounding corner along each axis, R(1 − √½); R = 10 gives about 2.93. low is the
             // horizontal gap from that point to the screen's left edge, and span is the vertical
             // gap from the screen's bottom down to it.
             double low = scr.X - (r.X + inset);
-            double apex, span = r.Bottom - inset - scr.Bottom;
-            apex = low;
+            double span = r.Bottom - inset - scr.Bottom;
             // across stretches the slope from span to a depth 20 past the frame bottom, so each
             // side runs from a lower screen corner toward the frame's corner midpoint and ends
             // beyond the clip. Example: low 10, span 40 and a frame bottom 10 below the screen
             // give across = 30 / 40 and a spread of 7.5 per side.
             double across = (r.Bottom + 20 - scr.Bottom) / span;
-            string underside = $"M{N(scr.X)} {N(scr.Bottom)}H{N(scr.Right)}L{N(scr.Right + apex * across)} {N(r.Bottom + 20)}H{N(scr.X - apex * across)}Z";
-            Draw(PathGeo(underside), Paint(_t.ScreenRecessLit, 0.5) + " filter=\"url(#" + _p + "soft)\"");
+            string underside = $"M{N(scr.X)} {N(scr.Bottom)}H{N(scr.Right)}L{N(scr.Right + low * across)} {N(r.Bottom + 20)}H{N(scr.X - low * across)}Z";
+            Draw(PathGeo(underside), Paint(_theme.ScreenRecessLit, 0.5) + " filter=\"url(#" + _idPrefix + "soft)\"");
 
             // The lit band at the foot of the wall.
-            var footRim = new BezelRect(r.X - 20, r.Bottom - _l.ScreenWall, r.Width + 40, _l.ScreenWall + 20);
+            var footRim = new BezelRect(r.X - 20, r.Bottom - _layout.ScreenWall, r.Width + 40, _layout.ScreenWall + 20);
             // The band reaches 20 past the frame on the left, right and bottom, where the clip
             // trims it, so only its top edge, ScreenWall above the frame bottom, keeps the
             // soft-wide blur.
-            Draw(RectGeo(footRim, 0), Paint(_t.ScreenRecessLit) + " filter=\"url(#" + _p + "soft-wide)\"");
+            Draw(RectGeo(footRim, 0), Paint(_theme.ScreenRecessLit) + " filter=\"url(#" + _idPrefix + "soft-wide)\"");
 
             // The wall's soft shadow and its crisp edge.
-            Draw(frame, $"fill=\"none\" stroke=\"#000\" stroke-opacity=\"{R(0.5)}\" stroke-width=\"{N(5)}\" filter=\"url(#{_p}soft-wide)\"", 0, 1.5);
+            Draw(frame, $"fill=\"none\" stroke=\"#000\" stroke-opacity=\"{R(0.5)}\" stroke-width=\"{N(5)}\" filter=\"url(#{_idPrefix}soft-wide)\"", 0, 1.5);
             // Both strokes are centred on the frame edge and clipped to it, so only their inner
             // halves show. The blurred 5-wide stroke, 1.5 lower, forms the wall's shadow; the 1.6
             // stroke forms its crisp line.
@@ -476,22 +475,22 @@ public static class AirbusMcduBezel
             // the outline. Because the passes come after the island, recess and shelves, those
             // layers are tinted too.
             var silhouette = PathGeo(FramePath);
-            if (_t.Grain > 0)
+            if (_theme.Grain > 0)
             {
                 // paint and mottle average the three noise channels into grey at full alpha;
                 // overlay blending then lightens and darkens the layers beneath instead of
                 // covering them.
-                Draw(silhouette, $"fill=\"#000\" filter=\"url(#{_p}paint)\" clip-path=\"url(#{_p}plate-clip)\" opacity=\"{R(_t.Grain)}\" style=\"mix-blend-mode:overlay\"");
+                Draw(silhouette, $"fill=\"#000\" filter=\"url(#{_idPrefix}paint)\" clip-path=\"url(#{_idPrefix}plate-clip)\" opacity=\"{R(_theme.Grain)}\" style=\"mix-blend-mode:overlay\"");
             }
-            if (_t.Mottle > 0)
+            if (_theme.Mottle > 0)
             {
-                Draw(silhouette, $"fill=\"#000\" filter=\"url(#{_p}mottle)\" clip-path=\"url(#{_p}plate-clip)\" opacity=\"{R(_t.Mottle)}\" style=\"mix-blend-mode:overlay\"");
+                Draw(silhouette, $"fill=\"#000\" filter=\"url(#{_idPrefix}mottle)\" clip-path=\"url(#{_idPrefix}plate-clip)\" opacity=\"{R(_theme.Mottle)}\" style=\"mix-blend-mode:overlay\"");
             }
-            if (_t.Flecks > 0)
+            if (_theme.Flecks > 0)
             {
                 // fleck paints pure white with alpha = 14 × red − 10, so only noise values above
                 // 10/14 show, which keeps the speckle sparse; this pass uses normal blending.
-                Draw(silhouette, $"fill=\"#000\" filter=\"url(#{_p}fleck)\" clip-path=\"url(#{_p}plate-clip)\" opacity=\"{R(_t.Flecks)}\"");
+                Draw(silhouette, $"fill=\"#000\" filter=\"url(#{_idPrefix}fleck)\" clip-path=\"url(#{_idPrefix}plate-clip)\" opacity=\"{R(_theme.Flecks)}\"");
             }
         }
 
@@ -501,15 +500,15 @@ public static class AirbusMcduBezel
         {
             // Each grown rect adds its growth to the corner radius as well, so the halo, the
             // one-unit well ring and the screen keep concentric corners.
-            BezelRect scr = _l.Screen;
+            BezelRect scr = _layout.Screen;
 
             // The display well: a wide soft shadow, a ring 1 unit outside the glass, then the screen.
-            Halo(RectGeo(Grow(scr, 2.5), _l.ScreenRadius + 2.5), 0.7, wide: true);
-            Draw(RectGeo(Grow(scr, 1), _l.ScreenRadius + 1), Paint(_t.DisplayWell));
+            Halo(RectGeo(Grow(scr, 2.5), _layout.ScreenRadius + 2.5), 0.7, wide: true);
+            Draw(RectGeo(Grow(scr, 1), _layout.ScreenRadius + 1), Paint(_theme.DisplayWell));
             // The screen rect sits outside the body clip; Build returns this same box, scaled to
             // viewBox units, for the overlay.
             _sb.Append($"<rect id=\"screen\" data-role=\"screen\" x=\"{N(scr.X)}\" y=\"{N(scr.Y)}\" width=\"{N(scr.Width)}\" height=\"{N(scr.Height)}\" " +
-                       $"rx=\"{N(_l.ScreenRadius)}\" fill=\"{_t.Display}\"/>");
+                       $"rx=\"{N(_layout.ScreenRadius)}\" fill=\"{_theme.Display}\"/>");
         }
 
         private void LskFurniture()
@@ -517,24 +516,24 @@ public static class AirbusMcduBezel
             // seam is 0.003 of the reference width, and N multiplies by 1000 / RefWidth, so
             // leaders always come out 3 viewBox units wide and ticks 3.75, whatever the layout's
             // RefWidth.
-            double seam = 0.003 * _l.RefWidth;
-            if (_l.LeaderStyle == LeaderStyle.Ticks)
+            double seam = 0.003 * _layout.RefWidth;
+            if (_layout.LeaderStyle == LeaderStyle.Ticks)
             {
-                foreach (BezelRect shelf in _l.TickStrips)
+                foreach (BezelRect shelf in _layout.TickStrips)
                 {
                     Halo(RectGeo(shelf, 5), 0.45, 1.2);
-                    Raised(RectGeo(shelf, 5), _t.Body, 0.6, 0.9);
+                    Raised(RectGeo(shelf, 5), _theme.Body, 0.6, 0.9);
                     // The ticks slant the opposite way on either side of the display.
-                    int side = shelf.CenterX < _l.Screen.CenterX ? 1 : -1;
+                    int side = shelf.CenterX < _layout.Screen.CenterX ? 1 : -1;
                     // Six ticks, one per line-select row, at the row centre moved by TickOffsetY.
                     // With side 1 (strip left of the screen) a tick falls from upper left to lower
                     // right; with −1 the right strip's ticks rise instead.
                     for (int i = 0; i < 6; i++)
                     {
-                        double y = _l.LskFirstCenterY + i * _l.LskPitch + _l.TickOffsetY;
-                        double xOff = _l.TickLength / 2;
-                        double yOff = _l.LeaderDrop / 2;
-                        Line(shelf.CenterX - xOff, y - yOff * side, shelf.CenterX + xOff, y + yOff * side, _t.LeaderLine, seam * 1.25);
+                        double y = _layout.LskFirstCenterY + i * _layout.LskPitch + _layout.TickOffsetY;
+                        double xOff = _layout.TickLength / 2;
+                        double yOff = _layout.LeaderDrop / 2;
+                        Line(shelf.CenterX - xOff, y - yOff * side, shelf.CenterX + xOff, y + yOff * side, _theme.LeaderLine, seam * 1.25);
                     }
                 }
             }
@@ -545,41 +544,41 @@ public static class AirbusMcduBezel
                 // mirrors it, running from the screen back up to row height at the right key.
                 for (int i = 0; i < 6; i++)
                 {
-                    double y = _l.LskFirstCenterY + i * _l.LskPitch;
+                    double y = _layout.LskFirstCenterY + i * _layout.LskPitch;
 
                     // A leader from each left key to the screen, and from the screen to each right key.
-                    Line(_l.LskLeftX + _l.LskWidth + _l.LeaderGap, y, _l.Screen.X - _l.LeaderScreenGap, y + _l.LeaderDrop, _t.LeaderLine, seam);
-                    Line(_l.Screen.Right + _l.LeaderScreenGap, y + _l.LeaderDrop, _l.LskRightX - _l.LeaderGap, y, _t.LeaderLine, seam);
+                    Line(_layout.LskLeftX + _layout.LskWidth + _layout.LeaderGap, y, _layout.Screen.X - _layout.LeaderScreenGap, y + _layout.LeaderDrop, _theme.LeaderLine, seam);
+                    Line(_layout.Screen.Right + _layout.LeaderScreenGap, y + _layout.LeaderDrop, _layout.LskRightX - _layout.LeaderGap, y, _theme.LeaderLine, seam);
                 }
             }
 
             // Each shelf is a stadium: its ends are half circles.
-            foreach (BezelRect shelf in _l.LskShelves)
+            foreach (BezelRect shelf in _layout.LskShelves)
             {
                 // The shelves are drawn under both leader styles, after the ticks or leaders.
                 double radius = shelf.Height / 2;
                 Halo(RectGeo(shelf, radius), 0.5, 1.4);
-                Raised(RectGeo(shelf, radius), _t.Body, 0.6, 1.0);
+                Raised(RectGeo(shelf, radius), _theme.Body, 0.6, 1.0);
             }
         }
 
         private void Decorations()
         {
             // The annunciator bar: five sunken rounded caps, numbered from 1.
-            for (int pole = 0; pole < 5; pole++)
+            for (int column = 0; column < 5; column++)
             {
                 // Caps come from row 0 of the Annunciators grid, columns 0 to 4, rounded by half
                 // their height so their ends are semicircles.
-                BezelRect hole = _l.Annunciators.Cap(pole, 0);
-                Sunken(RectGeo(hole, hole.Height / 2), _t.Annunciator, 0.7, 0.8, $"class=\"annunciator\" data-annunciator=\"{pole + 1}\"");
+                BezelRect hole = _layout.Annunciators.Cap(column, 0);
+                Sunken(RectGeo(hole, hole.Height / 2), _theme.Annunciator, 0.7, 0.8, $"class=\"annunciator\" data-annunciator=\"{column + 1}\"");
             }
-            foreach (Circle c in _l.Sensors) Sensor(c);
+            foreach (Circle c in _layout.Sensors) Sensor(c);
 
             // Grips are rounded by half their width, which makes their short ends semicircular
             // when they are taller than wide.
-            foreach (BezelRect grip in _l.Grips) Sunken(RectGeo(grip, grip.Width / 2), _t.Grip);
-            foreach (SideStrip strip in _l.SideStrips) SideStrip(strip);
-            foreach (Screw s in _l.Screws) Screw(s);
+            foreach (BezelRect grip in _layout.Grips) Sunken(RectGeo(grip, grip.Width / 2), _theme.Grip);
+            foreach (SideStrip strip in _layout.SideStrips) SideStrip(strip);
+            foreach (Screw s in _layout.Screws) Screw(s);
         }
 
         private void Sensor(Circle c)
@@ -587,10 +586,10 @@ public static class AirbusMcduBezel
             // A ring 1.2 larger than the sensor is drawn twice: the lit copy 0.7 lower peeks out
             // below the black one. The shine crescent, offset down-right, lands at the upper left;
             // the dark one, offset up-left, lands at the lower right.
-            Draw(CircleGeo(c.Cx, c.Cy, c.R + 1.2), Paint(_t.EdgeLight, _t.EdgeLightOpacity), 0, 0.7);
+            Draw(CircleGeo(c.Cx, c.Cy, c.R + 1.2), Paint(_theme.EdgeLight, _theme.EdgeLightOpacity), 0, 0.7);
             Draw(CircleGeo(c.Cx, c.Cy, c.R + 1.2), Paint("#000", 0.8));
-            Draw(CircleGeo(c.Cx, c.Cy, c.R), Paint(_t.Sensor));
-            Crescent(c.Cx, c.Cy, c.R, c.R * 0.28, c.R * 0.34, Paint("#fff", _t.SensorShine));
+            Draw(CircleGeo(c.Cx, c.Cy, c.R), Paint(_theme.Sensor));
+            Crescent(c.Cx, c.Cy, c.R, c.R * 0.28, c.R * 0.34, Paint("#fff", _theme.SensorShine));
             Crescent(c.Cx, c.Cy, c.R, -c.R * 0.2, -c.R * 0.26, Paint("#000", 0.3));
         }
 
@@ -598,7 +597,7 @@ public static class AirbusMcduBezel
         {
             BezelRect r = strip.Rect;
             // The strip is rounded by at most 5, or by half its width when that is smaller.
-            Sunken(RectGeo(r, Math.Min(5, r.Width / 2)), _t.StripFill);
+            Sunken(RectGeo(r, Math.Min(5, r.Width / 2)), _theme.StripFill);
             // Letters are sized to 56% of the strip width and stepped 1.25 times that apart; end
             // is the margin kept clear at the top and at the bottom.
             double band = r.Width * 0.56;
@@ -617,9 +616,9 @@ public static class AirbusMcduBezel
                     : r.Bottom - end - step / 2 - (letters.Length - 1) * step;
                 // Any lamp other than Amber uses the white lamp colour; it goes out only as
                 // data-lit, while the letters are filled with StripText.
-                string lamp = label.Lamp == LampColor.Amber ? _t.LampAmber : _t.LampWhite;
+                string lamp = label.Lamp == LampColor.Amber ? _theme.LampAmber : _theme.LampWhite;
                 _sb.Append($"<g class=\"annunciator-label\" data-annunciator=\"{Esc(label.Id)}\" " +
-                           $"data-lit=\"{lamp}\" fill=\"{_t.StripText}\" font-weight=\"600\">");
+                           $"data-lit=\"{lamp}\" fill=\"{_theme.StripText}\" font-weight=\"600\">");
                 for (int j = 0; j < letters.Length; j++)
                 {
                     // Spaces still take a step, so they leave a gap in the column without drawing
@@ -637,26 +636,26 @@ public static class AirbusMcduBezel
             // right, and the slot.
             if (s.Head == ScrewHead.Slotted)
             {
-                Draw(CircleGeo(s.Cx, s.Cy, s.R), Paint(_t.DzusCollar));
-                Crescent(s.Cx, s.Cy, s.R, s.R * 0.1, s.R * 0.14, Paint(_t.EdgeLight, _t.EdgeLightOpacity));
+                Draw(CircleGeo(s.Cx, s.Cy, s.R), Paint(_theme.DzusCollar));
+                Crescent(s.Cx, s.Cy, s.R, s.R * 0.1, s.R * 0.14, Paint(_theme.EdgeLight, _theme.EdgeLightOpacity));
                 Crescent(s.Cx, s.Cy, s.R, -s.R * 0.08, -s.R * 0.12, Paint("#000", 0.4));
-                Draw(CircleGeo(s.Cx, s.Cy, s.R * 0.77), Paint(_t.DzusGroove));
+                Draw(CircleGeo(s.Cx, s.Cy, s.R * 0.77), Paint(_theme.DzusGroove));
                 // The head at 0.71 R covers the groove disc at 0.77 R, leaving a thin groove ring
                 // between head and collar.
                 double headRadius = s.R * 0.71;
-                Draw(CircleGeo(s.Cx, s.Cy, headRadius), Paint(_t.DzusHead));
-                Crescent(s.Cx, s.Cy, headRadius, -headRadius * 0.06, -headRadius * 0.08, Paint(_t.EdgeLight, _t.EdgeLightOpacity * 0.5));
+                Draw(CircleGeo(s.Cx, s.Cy, headRadius), Paint(_theme.DzusHead));
+                Crescent(s.Cx, s.Cy, headRadius, -headRadius * 0.06, -headRadius * 0.08, Paint(_theme.EdgeLight, _theme.EdgeLightOpacity * 0.5));
                 // The slot spans the full head diameter at the screw's own angle, with butt caps
                 // so its ends stop at the head edge instead of bulging past it.
                 SlotLine(s, s.AngleDegrees, headRadius, s.R * 0.27, "butt");
                 return;
             }
             // A cross-head screw: a ring, a shaded face and a cross recess.
-            Draw(CircleGeo(s.Cx, s.Cy, s.R), Paint(_t.CrossRing));
+            Draw(CircleGeo(s.Cx, s.Cy, s.R), Paint(_theme.CrossRing));
             // The face is 0.68 of the radius, so the ring shows as the outer band; its highlight
             // crescent sits at the upper left and its shadow at the lower right.
             double faceRadius = s.R * 0.68;
-            Draw(CircleGeo(s.Cx, s.Cy, faceRadius), Paint(_t.CrossHead));
+            Draw(CircleGeo(s.Cx, s.Cy, faceRadius), Paint(_theme.CrossHead));
             Crescent(s.Cx, s.Cy, faceRadius, faceRadius * 0.22, faceRadius * 0.28, Paint("#fff", 0.14));
             Crescent(s.Cx, s.Cy, faceRadius, -faceRadius * 0.2, -faceRadius * 0.25, Paint("#000", 0.35));
 
@@ -675,7 +674,7 @@ public static class AirbusMcduBezel
             // 4 on the centre line.
             double radians = degrees * Math.PI / 180;
             double dx = Math.Cos(radians) * arm, dy = Math.Sin(radians) * arm;
-            Line(s.Cx - dx, s.Cy - dy, s.Cx + dx, s.Cy + dy, _t.ScrewSlot, width, cap);
+            Line(s.Cx - dx, s.Cy - dy, s.Cx + dx, s.Cy + dy, _theme.ScrewSlot, width, cap);
         }
 
         // --- line-select keys -------------------------------------------------------------------
@@ -686,18 +685,18 @@ public static class AirbusMcduBezel
             // LskFurniture uses, so keys, leaders and ticks line up row by row.
             for (int row = 1; row <= 6; row++)
             {
-                double centreY = _l.LskFirstCenterY + (row - 1) * _l.LskPitch;
-                foreach ((char side, double x) in new[] { ('L', _l.LskLeftX), ('R', _l.LskRightX) })
+                double centreY = _layout.LskFirstCenterY + (row - 1) * _layout.LskPitch;
+                foreach ((char side, double x) in new[] { ('L', _layout.LskLeftX), ('R', _layout.LskRightX) })
                 {
                     // The hit pad is 6 units wider on each side and covers the full row pitch.
-                    var hit = new BezelRect(x, centreY - _l.LskHeight / 2, _l.LskWidth, _l.LskHeight);
+                    var cap = new BezelRect(x, centreY - _layout.LskHeight / 2, _layout.LskWidth, _layout.LskHeight);
                     // The first rect is the drawn cap and this one the touch area, matching
                     // RectKey's cap-then-hit order. Pads are one pitch tall and centred on the
                     // rows, so neighbouring rows' pads meet without gap or overlap; the left edge
                     // is clamped at 0.
-                    var pad = new BezelRect(Math.Max(0, x - 6), centreY - _l.LskPitch / 2, _l.LskWidth + 12, _l.LskPitch);
+                    var pad = new BezelRect(Math.Max(0, x - 6), centreY - _layout.LskPitch / 2, _layout.LskWidth + 12, _layout.LskPitch);
                     string id = McduKey.Lsk(row, side);
-                    RectKey(id, hit, pad, Dash);
+                    RectKey(id, cap, pad, Dash);
                 }
             }
         }
@@ -706,32 +705,32 @@ public static class AirbusMcduBezel
 
         private void FunctionKeys()
         {
-            // The four arrays are indexed by column: commands and cells give the ids of the top
+            // The four arrays are indexed by column: topKeys and bottomKeys give the ids of the top
             // and bottom rows, top and bottom their legends. A newline splits a legend onto two
             // lines in Label, and the sixth column's null top legend draws nothing.
-            string[] commands = { "DIR", "PROG", "PERF", "INIT", "DATA", "BLANK1" };
+            string[] topKeys = { "DIR", "PROG", "PERF", "INIT", "DATA", "BLANK1" };
             string[] top = { "DIR", "PROG", "PERF", "INIT", "DATA", null };
-            string[] cells = { "FPLN", "RADNAV", "FUEL", "SECFPLN", "ATC", "MENU" };
-            string[] bottom = { "F-PLN", _t.RadNavLabel, "FUEL\nPRED", "SEC\nF-PLN", "ATC\nCOMM", "MCDU\nMENU" };
+            string[] bottomKeys = { "FPLN", "RADNAV", "FUEL", "SECFPLN", "ATC", "MENU" };
+            string[] bottom = { "F-PLN", _theme.RadNavLabel, "FUEL\nPRED", "SEC\nF-PLN", "ATC\nCOMM", "MCDU\nMENU" };
             for (int col = 0; col < 6; col++)
             {
                 string topLabel = top[col];
                 // The legend is laid out on the cap, while FunctionCell gives the touch area,
                 // which is trimmed on the last column.
-                RectKey(commands[col], _l.FunctionKeys.Cap(col, 0), FunctionCell(col, 0), r => Label(topLabel, r));
+                RectKey(topKeys[col], _layout.FunctionKeys.Cap(col, 0), FunctionCell(col, 0), r => Label(topLabel, r));
                 string bottomLabel = bottom[col];
-                RectKey(cells[col], _l.FunctionKeys.Cap(col, 1), FunctionCell(col, 1), r => Label(bottomLabel, r));
+                RectKey(bottomKeys[col], _layout.FunctionKeys.Cap(col, 1), FunctionCell(col, 1), r => Label(bottomLabel, r));
             }
         }
 
         // The split between the last function key column and the brightness keys.
         private double BrightnessSplitX =>
-            (_l.FunctionKeys.Cap(5, 0).Right + Math.Min(_l.Brt.X, _l.Dim.X)) / 2;
+            (_layout.FunctionKeys.Cap(5, 0).Right + Math.Min(_layout.Brt.X, _layout.Dim.X)) / 2;
 
         // A function key's hit area, clamped on the last column so it stops at the brightness split.
         private BezelRect FunctionCell(int col, int row)
         {
-            BezelRect cell = _l.FunctionKeys.Cell(col, row);
+            BezelRect cell = _layout.FunctionKeys.Cell(col, row);
             // Example: a sixth-column cap ending at 300 and BRT starting at 320 put the split at
             // 310, so a cell spanning 280 to 315 is cut to width 30; cells already short of the
             // split are left as they are.
@@ -748,20 +747,20 @@ public static class AirbusMcduBezel
         {
             // Each hit area reaches 2.5 units past the key, but never left of the brightness split.
             double start = BrightnessSplitX;
-            double left = Math.Max(_l.Brt.X - 2.5, start);
-            double dimLeft = Math.Max(_l.Dim.X - 2.5, start);
+            double left = Math.Max(_layout.Brt.X - 2.5, start);
+            double dimLeft = Math.Max(_layout.Dim.X - 2.5, start);
             // The legend size is a fraction of the cap height, the same for BRT and DIM.
-            double size = _l.Legends.Brightness;
+            double size = _layout.Legends.Brightness;
 
             // On a rocker the legends shift away from the shared edge.
-            double shift = _l.BrightnessRocker ? _l.RockerLegendShift : 0;
+            double shift = _layout.BrightnessRocker ? _layout.RockerLegendShift : 0;
             // BRT's touch area grows 2.5 upward and DIM's 2.5 downward, and neither grows on its
             // other vertical side. On a rocker BRT rounds only its top corners and DIM only its
             // bottom ones, and the legends move by −shift and +shift times the cap height.
-            RectKey("BRT", _l.Brt, new BezelRect(left, _l.Brt.Y - 2.5, _l.Brt.Right + 2.5 - left, _l.Brt.Height + 2.5),
-                cap => Text("BRT", cap.CenterX, cap.CenterY - cap.Height * shift, cap.Height * size), _l.BrightnessRocker ? Corners.Top : Corners.All);
-            RectKey("DIM", _l.Dim, new BezelRect(dimLeft, _l.Dim.Y, _l.Dim.Right + 2.5 - dimLeft, _l.Dim.Height + 2.5),
-                cap => Text("DIM", cap.CenterX, cap.CenterY + cap.Height * shift, cap.Height * size), _l.BrightnessRocker ? Corners.Bottom : Corners.All);
+            RectKey("BRT", _layout.Brt, new BezelRect(left, _layout.Brt.Y - 2.5, _layout.Brt.Right + 2.5 - left, _layout.Brt.Height + 2.5),
+                cap => Text("BRT", cap.CenterX, cap.CenterY - cap.Height * shift, cap.Height * size), _layout.BrightnessRocker ? Corners.Top : Corners.All);
+            RectKey("DIM", _layout.Dim, new BezelRect(dimLeft, _layout.Dim.Y, _layout.Dim.Right + 2.5 - dimLeft, _layout.Dim.Height + 2.5),
+                cap => Text("DIM", cap.CenterX, cap.CenterY + cap.Height * shift, cap.Height * size), _layout.BrightnessRocker ? Corners.Bottom : Corners.All);
         }
 
         // --- cluster ----------------------------------------------------------------------------
@@ -771,7 +770,7 @@ public static class AirbusMcduBezel
             // A grid two columns wide and three rows tall: AIRPORT and the legend-free BLANK2 on
             // top, then PREV and UP, then NEXT and DOWN; each key draws on the grid's cap and
             // touches on its cell.
-            KeyGrid cluster = _l.Cluster;
+            KeyGrid cluster = _layout.Cluster;
 
             RectKey("AIRPORT", cluster.Cap(0, 0), cluster.Cell(0, 0), r => Label("AIR\nPORT", r));
             RectKey("BLANK2", cluster.Cap(1, 0), cluster.Cell(1, 0), r => { });
@@ -785,8 +784,8 @@ public static class AirbusMcduBezel
 
         private void Alpha()
         {
-            KeyGrid grid = _l.Alpha;
-            double size = _l.Legends.Alpha;
+            KeyGrid grid = _layout.Alpha;
+            double size = _layout.Legends.Alpha;
 
             // E, N, S and W are drawn boxed.
             var boxed = new HashSet<string>(StringComparer.Ordinal) { "E", "N", "S", "W" };
@@ -810,16 +809,16 @@ public static class AirbusMcduBezel
             // own legend sizes from the layout.
             RectKey("Z", grid.Cap(0, 5), grid.Cell(0, 5), r => Text("Z", r.CenterX, r.CenterY, r.Height * size));
             RectKey("SLASH", grid.Cap(1, 5), grid.Cell(1, 5), r => Text("/", r.CenterX, r.CenterY, r.Height * size));
-            RectKey("SP", grid.Cap(2, 5), grid.Cell(2, 5), r => Text("SP", r.CenterX, r.CenterY, r.Height * _l.Legends.Space));
+            RectKey("SP", grid.Cap(2, 5), grid.Cell(2, 5), r => Text("SP", r.CenterX, r.CenterY, r.Height * _layout.Legends.Space));
             RectKey("OVFY", grid.Cap(3, 5), grid.Cell(3, 5), Overfly);
-            RectKey("CLR", grid.Cap(4, 5), grid.Cell(4, 5), r => Text("CLR", r.CenterX, r.CenterY, r.Height * _l.Legends.Clear));
+            RectKey("CLR", grid.Cap(4, 5), grid.Cell(4, 5), r => Text("CLR", r.CenterX, r.CenterY, r.Height * _layout.Legends.Clear));
         }
 
         // --- numeric keypad ---------------------------------------------------------------------
 
         private void Numeric()
         {
-            RoundKeyGrid pad = _l.Numeric;
+            RoundKeyGrid pad = _layout.Numeric;
 
             string[] keys = { "1", "2", "3", "4", "5", "6", "7", "8", "9", "DOT", "0", "PLUSMINUS" };
             for (int i = 0; i < keys.Length; i++)
@@ -847,10 +846,10 @@ public static class AirbusMcduBezel
                             break;
                         case "PLUSMINUS":
                             // The three-character "+/-" is set at 68% of the digit size.
-                            Text("+/-", x, y, pad.Radius * _l.Legends.Numeric * 0.68);
+                            Text("+/-", x, y, pad.Radius * _layout.Legends.Numeric * 0.68);
                             break;
                         default:
-                            Text(key, x, y, pad.Radius * _l.Legends.Numeric);
+                            Text(key, x, y, pad.Radius * _layout.Legends.Numeric);
                             break;
                     }
                 });
@@ -875,31 +874,31 @@ public static class AirbusMcduBezel
             // Example: KeyRadius 6 on a cap 12 high gives radius 4, so the face radius becomes
             // 2.6; on a cap 3 high the radius is 1 and the face radius −0.4 is clamped to 0 by
             // RectGeo.
-            double radius = Math.Min(_l.KeyRadius, cap.Height / 3);
+            double radius = Math.Min(_layout.KeyRadius, cap.Height / 3);
             _sb.Append($"<g class=\"key\" data-key=\"{Esc(id)}\">");
 
             _sb.Append($"<rect class=\"hit\" x=\"{N(hit.X)}\" y=\"{N(hit.Y)}\" width=\"{N(hit.Width)}\" height=\"{N(hit.Height)}\" fill=\"transparent\"/>");
             // The halo and the well both grow the cap and its radius by the same amount, 2.2 and
             // 0.9, so their corners stay concentric with the cap.
-            Halo(Shape(Grow(cap, 2.2), radius + 2.2), _t.WellShadow, 0.6);
-            Draw(Shape(Grow(cap, 0.9), radius + 0.9), Paint(_t.KeyWell));
+            Halo(Shape(Grow(cap, 2.2), radius + 2.2), _theme.WellShadow, 0.6);
+            Draw(Shape(Grow(cap, 0.9), radius + 0.9), Paint(_theme.KeyWell));
             _sb.Append($"<g class=\"cap\">");
 
             // A key with only some corners rounded carries its cap bounds as data.
-            string windows = corners == Corners.All ? "" : $" data-bounds=\"{N(cap.X)} {N(cap.Y)} {N(cap.Width)} {N(cap.Height)}\"";
+            string bounds = corners == Corners.All ? "" : $" data-bounds=\"{N(cap.X)} {N(cap.Y)} {N(cap.Width)} {N(cap.Height)}\"";
             // data-bounds passes through N, so it is in viewBox units like the drawing.
-            Draw(Shape(cap, radius), Paint(_t.KeyShadow) + windows);
+            Draw(Shape(cap, radius), Paint(_theme.KeyShadow) + bounds);
             BezelRect floor = Grow(cap, -0.55);
             _sb.Append("<g class=\"rim\">");
             // The rim group holds only the highlight; the rim copy 0.4 lower covers all of it but
             // a sliver along the top.
-            Draw(Shape(floor, radius - 0.55), Paint(_t.KeyHighlight), 0, 0);
+            Draw(Shape(floor, radius - 0.55), Paint(_theme.KeyHighlight), 0, 0);
             _sb.Append("</g>");
-            Draw(Shape(floor, radius - 0.55), Paint(_t.KeyRim), 0, 0.4);
+            Draw(Shape(floor, radius - 0.55), Paint(_theme.KeyRim), 0, 0.4);
             // The face is inset 1.4 on the top and sides but 1.6 at the bottom, so slightly more
             // rim shows below it.
             BezelRect face = new(cap.X + 1.4, cap.Y + 1.4, cap.Width - 2.8, cap.Height - 3.0);
-            Draw(Shape(face, radius - 1.4), Paint(_t.KeyFace));
+            Draw(Shape(face, radius - 1.4), Paint(_theme.KeyFace));
             if (corners == Corners.All)
             {
                 // The inner dish, inset from the face by a tenth of the cap height, at most 3.6.
@@ -907,16 +906,16 @@ public static class AirbusMcduBezel
                 // Example: a cap 20 high gives rim 2, so the dish is the face shrunk by 2, with
                 // radius max(1, radius − 3.4). The rim-coloured copy 0.45 lower and the dark copy
                 // 0.45 higher leave a light lower lip and a dark upper lip.
-                BezelRect slanted = Grow(face, -rim);
-                double down = Math.Max(1, radius - 1.4 - rim);
-                Draw(Shape(slanted, down), Paint(_t.KeyRim, 0.8), 0, 0.45);
-                Draw(Shape(slanted, down), Paint("#000", 0.3), 0, -0.45);
-                Draw(Shape(slanted, down), Paint(_t.KeyDish));
+                BezelRect dish = Grow(face, -rim);
+                double dishRadius = Math.Max(1, radius - 1.4 - rim);
+                Draw(Shape(dish, dishRadius), Paint(_theme.KeyRim, 0.8), 0, 0.45);
+                Draw(Shape(dish, dishRadius), Paint("#000", 0.3), 0, -0.45);
+                Draw(Shape(dish, dishRadius), Paint(_theme.KeyDish));
             }
 
             // The grain pattern covers exactly the face at the theme's PlasticGrain opacity,
             // beneath the legend.
-            Draw(Shape(face, radius - 1.4), $"fill=\"url(#{_p}plastic)\" opacity=\"{R(_t.PlasticGrain)}\"");
+            Draw(Shape(face, radius - 1.4), $"fill=\"url(#{_idPrefix}plastic)\" opacity=\"{R(_theme.PlasticGrain)}\"");
             OpenLegend();
             // The legend callback gets the cap rect, not the touch area; the three closing tags
             // end the legend, cap and key groups.
@@ -929,33 +928,33 @@ public static class AirbusMcduBezel
             _keys.Add(id);
             _sb.Append($"<g class=\"key round\" data-key=\"{Esc(id)}\">");
             _sb.Append($"<rect class=\"hit\" x=\"{N(hit.X)}\" y=\"{N(hit.Y)}\" width=\"{N(hit.Width)}\" height=\"{N(hit.Height)}\" fill=\"transparent\"/>");
-            Halo(CircleGeo(cx, cy, radius + 2.2), _t.WellShadow, 0.6);
-            Draw(CircleGeo(cx, cy, radius + 0.9), Paint(_t.KeyWell));
+            Halo(CircleGeo(cx, cy, radius + 2.2), _theme.WellShadow, 0.6);
+            Draw(CircleGeo(cx, cy, radius + 0.9), Paint(_theme.KeyWell));
             _sb.Append("<g class=\"cap\">");
 
             // The same bevel as the rectangular keys, round: shadow, lit rim, rim, face.
-            Draw(CircleGeo(cx, cy, radius), Paint(_t.KeyShadow));
+            Draw(CircleGeo(cx, cy, radius), Paint(_theme.KeyShadow));
             _sb.Append("<g class=\"rim\">");
             // The highlight is the part of the rim circle left uncovered by a copy 0.5 lower, a
             // thin lit sliver at the top, matching the rim disc drawn 0.5 lower next.
-            Crescent(cx, cy, radius - 0.55, 0, 0.5, Paint(_t.KeyHighlight));
+            Crescent(cx, cy, radius - 0.55, 0, 0.5, Paint(_theme.KeyHighlight));
             _sb.Append("</g>");
-            Draw(CircleGeo(cx, cy + 0.5, radius - 0.55), Paint(_t.KeyRim));
+            Draw(CircleGeo(cx, cy + 0.5, radius - 0.55), Paint(_theme.KeyRim));
             // The face is 1.5 smaller than the cap and 0.1 lower, so a little more rim shows at
             // its top than at its bottom.
-            Draw(CircleGeo(cx, cy + 0.1, radius - 1.5), Paint(_t.KeyFace));
+            Draw(CircleGeo(cx, cy + 0.1, radius - 1.5), Paint(_theme.KeyFace));
 
             // The round key's inner dish.
-            double floor = radius * 0.8;
+            double dishRadius = radius * 0.8;
             // The dish is 80% of the key radius. The crescent from an upward offset lies at its
             // bottom in rim colour, and the one from a downward offset lies at its top in black,
             // giving the same light lower and dark upper lip as the rectangular dish; the disc 0.2
             // smaller covers their inner parts.
-            Crescent(cx, cy, floor, 0, -0.8, Paint(_t.KeyRim, 0.6));
-            Crescent(cx, cy, floor, 0, 0.8, Paint("#000", 0.25));
-            Draw(CircleGeo(cx, cy, floor - 0.2), Paint(_t.KeyDish));
+            Crescent(cx, cy, dishRadius, 0, -0.8, Paint(_theme.KeyRim, 0.6));
+            Crescent(cx, cy, dishRadius, 0, 0.8, Paint("#000", 0.25));
+            Draw(CircleGeo(cx, cy, dishRadius - 0.2), Paint(_theme.KeyDish));
 
-            Draw(CircleGeo(cx, cy + 0.1, radius - 1.5), $"fill=\"url(#{_p}plastic)\" opacity=\"{R(_t.PlasticGrain)}\"");
+            Draw(CircleGeo(cx, cy + 0.1, radius - 1.5), $"fill=\"url(#{_idPrefix}plastic)\" opacity=\"{R(_theme.PlasticGrain)}\"");
             OpenLegend();
             legend();
             _sb.Append("</g></g></g>");
@@ -963,7 +962,7 @@ public static class AirbusMcduBezel
 
         // The legend is a group of its own, so its fill and currentColor apply to every shape in it.
         private void OpenLegend() =>
-            _sb.Append($"<g class=\"legend\" fill=\"{_t.Legend}\" color=\"{_t.Legend}\">");
+            _sb.Append($"<g class=\"legend\" fill=\"{_theme.Legend}\" color=\"{_theme.Legend}\">");
 
         // --- legends ----------------------------------------------------------------------------
 
@@ -975,13 +974,13 @@ public static class AirbusMcduBezel
             string[] lines = label.Split('\n');
             if (lines.Length == 1)
             {
-                Text(lines[0], c.CenterX, c.CenterY, c.Height * _l.Legends.FunctionSingle);
+                Text(lines[0], c.CenterX, c.CenterY, c.Height * _layout.Legends.FunctionSingle);
                 return;
             }
-            double size = c.Height * _l.Legends.FunctionDouble;
-            double cap = c.Height * _l.Legends.DoubleLineOffset;
-            Text(lines[0], c.CenterX, c.CenterY - cap, size);
-            Text(lines[1], c.CenterX, c.CenterY + cap, size);
+            double size = c.Height * _layout.Legends.FunctionDouble;
+            double offset = c.Height * _layout.Legends.DoubleLineOffset;
+            Text(lines[0], c.CenterX, c.CenterY - offset, size);
+            Text(lines[1], c.CenterX, c.CenterY + offset, size);
         }
 
         private void Text(string text, double cx, double cy, double fontSize)
@@ -1012,7 +1011,7 @@ public static class AirbusMcduBezel
         {
             // The text sits 0.2 of the cap height above centre; below it, an outlined triangle
             // runs from an apex just below centre to a base 0.32 below, 0.44 of the height wide.
-            Text("OVFY", c.CenterX, c.CenterY - c.Height * 0.2, c.Height * _l.Legends.Overfly);
+            Text("OVFY", c.CenterX, c.CenterY - c.Height * 0.2, c.Height * _layout.Legends.Overfly);
             double half = c.Height * 0.22;
             double apexY = c.CenterY + c.Height * 0.04;
             double baseY = c.CenterY + c.Height * 0.32;
@@ -1025,7 +1024,7 @@ public static class AirbusMcduBezel
             bool horizontal = direction is ArrowDirection.Left or ArrowDirection.Right;
 
             // ArrowWeight scales the arrow's length and thickness.
-            double weight = _t.ArrowWeight;
+            double weight = _theme.ArrowWeight;
             // Example with weight 1 and a horizontal 40 by 20 cap: length 40 × 0.4 = 16, tail
             // 5.76, halfShaft 3.2, halfTail 1. Length follows the width for horizontal arrows and
             // the height for vertical ones; thickness always follows the height.
@@ -1135,7 +1134,7 @@ public static class AirbusMcduBezel
         /// <summary>
         /// Example at scale 2.5: N(1.2) gives 3 and is written "3".
         /// </summary>
-        private string N(double referenceValue) => R(referenceValue * _s);
+        private string N(double referenceValue) => R(referenceValue * _scale);
 
         /// <summary>
         /// Rounds to two decimals and drops trailing zeros, so 12.3456 is written "12.35" and 3.10

@@ -48,7 +48,7 @@ public readonly record struct KeyGrid(
         // column's centre is 34, so its cell starts at 29.
         return new BezelRect(cap.CenterX - (this.PitchX / 2), cap.CenterY - (this.PitchY / 2), this.PitchX, this.PitchY);
     }
-};
+}
 
 /// <summary>
 /// Uniform grid of round key switches. Same coordinate convention as

@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using TouchMcdu.Sdk;
 
@@ -50,15 +51,14 @@ public sealed class ScreenReader
 		private const int EdgeBand = 3;
 
 		/// <summary>
-		/// Horizontal window margin; the constructor's _w + 4 and Match's exactLeft - 2 assume it
-		/// is 2.
+		/// Horizontal window margin.
 		/// </summary>
-		private const int MX = 2;
+		private const int MarginX = 2;
 
 		/// <summary>
-		/// Vertical window margin; _h + 8 and top - 4 assume it is 4.
+		/// Vertical window margin.
 		/// </summary>
-		private const int MY = 4;
+		private const int MarginY = 4;
 
 		/// <summary>
 		/// Largest per-pixel change at which a window still counts as the cached one.
@@ -80,10 +80,10 @@ public sealed class ScreenReader
 		/// <summary>
 		/// Cell size in pixels, which is also each template's size, stored row by row.
 		/// </summary>
-		private readonly int _w, _h;
+		private readonly int _cellWidth, _cellHeight;
 
-		// The window around each cell: MX pixels either side, MY above and below.
-		private readonly int _ww, _wh;
+		// The window around each cell: MarginX pixels either side, MarginY above and below.
+		private readonly int _windowWidth, _windowHeight;
 
 		/// <summary>
 		/// Parallel to _templates: _chars[i] is template i's character, and several templates may
@@ -104,16 +104,16 @@ public sealed class ScreenReader
 		public ScreenReader(McduScreenReading definition)
 		{
 				_def = definition;
-				_w = definition.CellWidth;
-				_h = definition.CellHeight;
+				_cellWidth = definition.CellWidth;
+				_cellHeight = definition.CellHeight;
 				// The cell plus both margins on each side, which Distance's offsets 0..4 and 0..8
 				// span exactly.
-				_ww = _w + 4;
-				_wh = _h + 8;
-				_chars = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(definition.Glyphs, g => g.Char));
-				_templates = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(definition.Glyphs, g => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(g.Pixels, b => b / 255f))));
+				_windowWidth = _cellWidth + 2 * MarginX;
+				_windowHeight = _cellHeight + 2 * MarginY;
+				_chars = definition.Glyphs.Select(g => g.Char).ToArray();
+				_templates = definition.Glyphs.Select(g => g.Pixels.Select(b => b / 255f).ToArray()).ToArray();
 				// 48 slots per row hold half-column keys 0 to 46 for columns 0 through 23.
-				_cache = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, definition.Rows), _ => new Cached[48]));
+				_cache = Enumerable.Range(0, definition.Rows).Select(_ => new Cached[2 * McduScreenReading.Columns]).ToArray();
 		}
 
 		public McduScreenReading Definition => _def;
@@ -128,7 +128,7 @@ public sealed class ScreenReader
 				// would misplace every window.
 				if (frame.Width != _def.FrameWidth || frame.Height != _def.FrameHeight)
 				{
-						throw new System.ArgumentException($"Frame is {frame.Width}×{frame.Height}, expected {_def.FrameWidth}×{_def.FrameHeight}.", nameof(frame));
+						throw new ArgumentException($"Frame is {frame.Width}×{frame.Height}, expected {_def.FrameWidth}×{_def.FrameHeight}.", nameof(frame));
 				}
 				// Every row matches its own cells, and the rows share nothing they write across.
 				var rows = new List<(double Col, Cell Cell)>[_def.Rows];
@@ -140,7 +140,7 @@ public sealed class ScreenReader
 
 				// The frame's own white level: the brightest unsaturated cell, so colours are
 				// judged relative to the screen rather than to an assumed 1.0.
-				float peak = System.Linq.Enumerable.Max(System.Linq.Enumerable.DefaultIfEmpty(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(System.Linq.Enumerable.SelectMany(rows, r => r), g => g.Cell.Saturation < 0.25f), g => g.Cell.Peak), 1f));
+				float peak = rows.SelectMany(r => r).Where(g => g.Cell.Saturation < 0.25f).Select(g => g.Cell.Peak).DefaultIfEmpty(1f).Max();
 
 				var cells = new List<ScreenGlyph>();
 				for (int r = 0; r < rows.Length; r++)
@@ -161,7 +161,7 @@ public sealed class ScreenReader
 						}
 				}
 				// Totals across rows: cells with ink, and cells matched on or beside the grid.
-				return new ScreenText(cells, System.Linq.Enumerable.Sum(lit), System.Linq.Enumerable.Sum(matched));
+				return new ScreenText(cells, lit.Sum(), matched.Sum());
 		}
 
 		/// <summary>
@@ -177,7 +177,7 @@ public sealed class ScreenReader
 				// Half-column positions that won a glyph.
 				var halves = new HashSet<double>();
 
-				for (int col = 0; col < 24; col++)
+				for (int col = 0; col < McduScreenReading.Columns; col++)
 				{
 						Cell? here = Match(frame, r, col);
 
@@ -197,7 +197,7 @@ public sealed class ScreenReader
 						foreach (double dc in new[] { col - 0.5, col + 0.5 })
 						{
 								// Half columns outside 0..23 have no cache slot or grid window.
-								if (dc < 0 || dc > 23) continue;
+								if (dc < 0 || dc > McduScreenReading.Columns - 1) continue;
 								Cell? there = Match(frame, r, dc);
 								if (there is null || there.Distance > Accept) continue;
 								pair = true;
@@ -223,7 +223,7 @@ public sealed class ScreenReader
 				{
 						// Example: a glyph at 4.5 removes whole-column entries at 4 and 5,
 						// accepted ones included; half-column entries stay.
-						glyphs.RemoveAll(g => g.Col == System.Math.Floor(g.Col) && System.Linq.Enumerable.Any(halves, h => System.Math.Abs(g.Col - h) <= 0.5));
+						glyphs.RemoveAll(g => g.Col == Math.Floor(g.Col) && halves.Any(h => Math.Abs(g.Col - h) <= 0.5));
 
 				}
 				// Sizes relies on this order to follow runs of neighbouring glyphs.
@@ -239,12 +239,11 @@ public sealed class ScreenReader
 	private static bool[] Sizes(int row, List<(double Col, Cell Cell)> glyphs)
 	{
 			int n = glyphs.Count;
-			var direct = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(glyphs, g => g.Cell.Char is "<" or ">" or ":" ? (bool?)null : g.Cell.Height >= 18 ? true : (g.Cell.Height >= 12 ? false : (bool?)null)));
+			var direct = glyphs.Select(g => g.Cell.Char is "<" or ">" or ":" ? (bool?)null : g.Cell.Height >= 18 ? true : (g.Cell.Height >= 12 ? false : (bool?)null)).ToArray();
 			var sizes = new bool[n];
 			for (int runner = 0; runner < n; runner++)
 			{
-						bool? ink = direct[runner];
-						if (ink is bool on)
+						if (direct[runner] is bool on)
 						{
 								sizes[runner] = on; continue;
 
@@ -297,18 +296,18 @@ public sealed class ScreenReader
 			int top = _def.RowBottoms[row] - _def.CellTopAboveRowBottom;
 			// The window is read before the cache check because the cached pixels are compared
 			// with it.
-			var raw = new float[_ww * _wh];
+			var raw = new float[_windowWidth * _windowHeight];
 
-			for (int y = 0; y < _wh; y++)
+			for (int y = 0; y < _windowHeight; y++)
 			{
-					for (int x = 0; x < _ww; x++)
+					for (int x = 0; x < _windowWidth; x++)
 					{
-							raw[y * _ww + x] = frame.InkAt(exactLeft - 2 + x, top - 4 + y);
+							raw[y * _windowWidth + x] = frame.InkAt(exactLeft - MarginX + x, top - MarginY + y);
 
 					}
 			}
 			// Half columns give odd keys: columns 4 and 4.5 use slots 8 and 9.
-			int key = (int)System.Math.Round(col * 2);
+			int key = (int)Math.Round(col * 2);
 			Cached? cached = _cache[row][key];
 			// Blank answers (null) are cached too, so an unchanged dark window skips Classify.
 			if (cached is not null && Same(cached.Raw, raw))
@@ -329,7 +328,7 @@ public sealed class ScreenReader
 	{
 			for (int i = 0; i < a.Length; i++)
 			{
-					if (System.MathF.Abs(a[i] - b[i]) > Unchanged)
+					if (MathF.Abs(a[i] - b[i]) > Unchanged)
 					{
 							return false;
 					}
@@ -346,15 +345,15 @@ public sealed class ScreenReader
 			// The peak over the whole cell scales the window; the peak inside the edge band
 			// decides whether the cell is lit at all.
 			float peak = 0, glyphPeak = 0;
-			for (int y = MY; y < MY + _h; y++)
+			for (int y = MarginY; y < MarginY + _cellHeight; y++)
 			{
-					for (int x = MX; x < MX + _w; x++)
+					for (int x = MarginX; x < MarginX + _cellWidth; x++)
 					{
-							float v = raw[y * _ww + x];
-							peak = System.MathF.Max(peak, v);
-							if (x >= MX + EdgeBand && x < MX + _w - EdgeBand)
+							float v = raw[y * _windowWidth + x];
+							peak = MathF.Max(peak, v);
+							if (x >= MarginX + EdgeBand && x < MarginX + _cellWidth - EdgeBand)
 							{
-									glyphPeak = System.MathF.Max(glyphPeak, v);
+									glyphPeak = MathF.Max(glyphPeak, v);
 							}
 					}
 			}
@@ -383,10 +382,7 @@ public sealed class ScreenReader
 					// A template of the best's character need only beat the best; any other must
 					// beat the runner-up, and the bound lets Distance stop early.
 					float bound = best.Index >= 0 && _chars[i] == _chars[best.Index] ? best.Distance : second.Distance;
-					(float Distance, int Dx, int Dy) hit = Distance(norm, _templates[i], bound);
-					float d = hit.Distance;
-					int dx = hit.Dx;
-					int dy = hit.Dy;
+					var (d, dx, dy) = Distance(norm, _templates[i], bound);
 					if (d >= bound)
 					{
 							continue;
@@ -415,9 +411,7 @@ public sealed class ScreenReader
 			// alone.
 			if (second.Index >= 0 && lead < RefineBelow)
 			{
-					(float A, float B) residual = MaskedDistances(norm, best, second);
-					float ra = residual.A;
-					float rb = residual.B;
+					var (ra, rb) = MaskedDistances(norm, best, second);
 					// NaN means the templates never differ enough; the plain lead is then kept.
 					if (!float.IsNaN(ra))
 					{
@@ -425,9 +419,7 @@ public sealed class ScreenReader
 							// winner's full distance.
 							if (rb < ra)
 							{
-									var s = second;
-									second = best;
-									best = s;
+									(best, second) = (second, best);
 									(ra, rb) = (rb, ra);
 
 							}
@@ -439,8 +431,7 @@ public sealed class ScreenReader
 
 			}
 
-			(float Saturation, float Hue) fill = Chroma(frame, (int)System.MathF.Round(exactLeft), top, peak);
-			float sat = fill.Saturation, hue = fill.Hue;
+			var (sat, hue) = Chroma(frame, (int)MathF.Round(exactLeft), top, peak);
 
 			// Height uses the winner's horizontal offset only; its vertical offset is not applied.
 			return new Cell(_chars[best.Index], best.Distance, lead, peak, sat, hue, Height(norm, best.Dx));
@@ -450,13 +441,13 @@ public sealed class ScreenReader
 	// belongs to the row above or below.
 	private bool IsSpill(float[] raw)
 	{
-			// Checks the inner band only; called on MY - 1 and MY + _h it reads the window margin
+			// Checks the inner band only; called on MarginY - 1 and MarginY + _cellHeight it reads the window margin
 			// just outside the cell.
 			bool Lit(int y)
 			{
-					for (int x = MX + EdgeBand; x < MX + _w - EdgeBand; x++)
+					for (int x = MarginX + EdgeBand; x < MarginX + _cellWidth - EdgeBand; x++)
 					{
-							if (raw[y * _ww + x] >= BlankPeak)
+							if (raw[y * _windowWidth + x] >= BlankPeak)
 							{
 									return true;
 							}
@@ -464,7 +455,7 @@ public sealed class ScreenReader
 					return false;
 			}
 			int first = -1, last = -1;
-			for (int y = MY; y < MY + _h; y++)
+			for (int y = MarginY; y < MarginY + _cellHeight; y++)
 			{
 					if (Lit(y))
 					{
@@ -479,7 +470,7 @@ public sealed class ScreenReader
 			// Example: ink only in the cell's last three rows that also lights the margin row
 			// below counts as spill.
 			return first >= 0 && last - first + 1 <= SpillRows
-				&& (last == MY + _h - 1 && Lit(MY + _h) || first == MY && Lit(MY - 1));
+				&& (last == MarginY + _cellHeight - 1 && Lit(MarginY + _cellHeight) || first == MarginY && Lit(MarginY - 1));
 	}
 
 		/// <summary>
@@ -488,24 +479,24 @@ public sealed class ScreenReader
 		/// </summary>
 		private (float Distance, int Dx, int Dy) Distance(float[] window, float[] template, float bound)
 		{
-				int total = _w * _h;
+				int total = _cellWidth * _cellHeight;
 				// The bound is a mean, scaled to a sum: 0.03 over a 10×20 cell gives a cut of 6.
 				float cut = bound == float.MaxValue ? float.MaxValue : bound * total;
 				(float, int, int) best = (float.MaxValue, 0, 0);
 				float beat = cut;
-				for (int dy = 0; dy <= 8; dy++)
+				for (int dy = 0; dy <= 2 * MarginY; dy++)
 				{
-						for (int dx = 0; dx <= 4; dx++)
+						for (int dx = 0; dx <= 2 * MarginX; dx++)
 						{
 								float sum = 0;
 								// Stops once the sum reaches the best so far; if no offset beats
 								// the bound, float.MaxValue is returned and the caller skips the
 								// template.
-								for (int y = 0; y < _h && sum < beat; y++)
+								for (int y = 0; y < _cellHeight && sum < beat; y++)
 								{
-										int w = (y + dy) * _ww + dx;
-										int t = y * _w;
-										for (int x = 0; x < _w; x++)
+										int w = (y + dy) * _windowWidth + dx;
+										int t = y * _cellWidth;
+										for (int x = 0; x < _cellWidth; x++)
 										{
 												float d = window[w + x] - template[t + x];
 												sum += d * d;
@@ -528,17 +519,17 @@ public sealed class ScreenReader
 			float[] tb = _templates[b.Index];
 			double sa = 0, sb = 0;
 			int n = 0;
-			for (int y = 0; y < _h; y++)
+			for (int y = 0; y < _cellHeight; y++)
 			{
-					for (int x = 0; x < _w; x++)
+					for (int x = 0; x < _cellWidth; x++)
 					{
-							int i = y * _w + x;
+							int i = y * _cellWidth + x;
 							// Only pixels where the templates differ by at least 0.3 decide
 							// between them, each read at its own offset.
-							if (System.MathF.Abs(ta[i] - tb[i]) >= 0.3f)
+							if (MathF.Abs(ta[i] - tb[i]) >= 0.3f)
 							{
-									float da = window[(y + a.Dy) * _ww + x + a.Dx] - ta[i];
-									float db = window[(y + b.Dy) * _ww + x + b.Dx] - tb[i];
+									float da = window[(y + a.Dy) * _windowWidth + x + a.Dx] - ta[i];
+									float db = window[(y + b.Dy) * _windowWidth + x + b.Dx] - tb[i];
 									sa += da * da;
 									sb += db * db;
 									n++;
@@ -557,14 +548,14 @@ public sealed class ScreenReader
 		private int Height(float[] window, int dx)
 		{
 				int first = -1, last = -1;
-				for (int y = 0; y < _h; y++)
+				for (int y = 0; y < _cellHeight; y++)
 				{
 						bool lit = false;
-						for (int x = 3; x < _w - 3 && !lit; x++)
+						for (int x = EdgeBand; x < _cellWidth - EdgeBand && !lit; x++)
 						{
-								// MY puts the row at the cell's grid top, shifted across by the
+								// MarginY puts the row at the cell's grid top, shifted across by the
 								// match's dx.
-								lit = window[(y + MY) * _ww + x + dx] > LitRow;
+								lit = window[(y + MarginY) * _windowWidth + x + dx] > LitRow;
 						}
 						if (lit)
 						{
@@ -585,9 +576,9 @@ public sealed class ScreenReader
 			int n = 0;
 			// Covers the cell's frame area at the rounded left, clipped to the frame, with no
 			// window margin.
-			for (int y = top; y < top + _h && y < frame.Height; y++)
+			for (int y = top; y < top + _cellHeight && y < frame.Height; y++)
 			{
-					for (int x = left; x < left + _w && x < frame.Width; x++)
+					for (int x = left; x < left + _cellWidth && x < frame.Width; x++)
 					{
 							if (x < 0 || y < 0)
 							{
@@ -616,8 +607,8 @@ public sealed class ScreenReader
 
 			}
 			float red = (float)(r / n), green = (float)(g / n), blue = (float)(b / n);
-			float hi = System.MathF.Max(red, System.MathF.Max(green, blue));
-			float lo = System.MathF.Min(red, System.MathF.Min(green, blue));
+			float hi = MathF.Max(red, MathF.Max(green, blue));
+			float lo = MathF.Min(red, MathF.Min(green, blue));
 			// An even or black average returns zero saturation, which Colour treats as
 			// unsaturated.
 			if (hi <= 0 || hi == lo)

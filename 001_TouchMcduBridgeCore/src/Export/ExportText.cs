@@ -24,8 +24,8 @@ internal static class ExportText
         for (var column = 0; column < format.Columns; column++)
         {
             // Cell row 2, column 5 on a 24-column grid starts at byte (2*24+5)*3 = 159.
-            var offset = (row * format.Columns + column) * 3;
-            if (offset + 3 > bytes.Length) return glyphs;
+            var offset = (row * format.Columns + column) * McduExportFormat.CellBytes;
+            if (offset + McduExportFormat.CellBytes > bytes.Length) return glyphs;
 
             var letter = (char)bytes[offset];
             // Null and space cells add nothing, so the list holds only visible characters.

@@ -20,5 +20,5 @@ public static class AppPaths
     /// <summary>WebView2 user-data (profile) folder.</summary>
     public static string WebViewDirectory => Path.Combine(DataDirectory, "webview2");
     public static string LegacyDataDirectory { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SugarMCDU");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), LegacyNames.DataFolder);
 }

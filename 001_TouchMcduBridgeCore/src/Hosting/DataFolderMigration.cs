@@ -72,7 +72,7 @@ public static class DataFolderMigration
             // throws IOException when the target file exists or the source is missing, which ends
             // in Failed.
             Directory.CreateDirectory(directory);
-            File.Copy(Path.Combine(legacyDirectory, "settings.json"), Path.Combine(directory, "settings.json"));
+            File.Copy(Path.Combine(legacyDirectory, AppPaths.SettingsFileName), Path.Combine(directory, AppPaths.SettingsFileName));
             return new DataFolderMigrationResult(DataFolderMigrationOutcome.CopiedSettings, moveError);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -21,7 +21,7 @@ public static class MirrorPackage
 
     /// <summary>Folder names of packages this one has replaced. Matched by folder name only, so
     /// removal and install clean up those leftovers too.</summary>
-    public static IReadOnlyList<string> LegacyNames { get; } = ["seldevo-sugarmcdu-mirror"];
+    public static IReadOnlyList<string> LegacyNames { get; } = [Hosting.LegacyNames.MirrorPackage];
 
     // Matches the `var BRIDGE_PORT = <port>;` line in the package's scripts.
     internal static readonly Regex PortLine = new(@"^(?<head>[ \t]*var BRIDGE_PORT = )(?<port>\d+)(?<tail>;)",

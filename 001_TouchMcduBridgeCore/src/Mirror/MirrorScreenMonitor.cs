@@ -927,7 +927,7 @@ public sealed partial class MirrorScreenMonitor : BackgroundService, IHostedLife
             _log.LogWarning(
                 "The Mirror page says the Mirror is open, but the sim has no window captioned \"{Caption}\": " +
                 "it is docked, or its window has another caption, and the guard can't keep it off the screen",
-                "MCDU MIRROR");
+                MirrorPackage.WindowCaption);
         }
     }
 

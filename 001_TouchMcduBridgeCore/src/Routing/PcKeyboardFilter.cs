@@ -38,7 +38,7 @@ public static class PcKeyboardMap
         for (var i = 0; i < 26; i++) byKey[0x41 + i] = TouchMcdu.Sdk.McduKey.Letters[i];
         // Top-row codes 0x30 to 0x39 and numpad codes 0x60 to 0x69 both map to Digits[i], so 0x35
         // and 0x65 give the same key.
-        for (var i = 0; i < 10; i++) { byKey[0x30 + i] = TouchMcdu.Sdk.McduKey.Digits[i]; byKey[0x60 + i] = TouchMcdu.Sdk.McduKey.Digits[i]; }
+        for (var i = 0; i < 10; i++) { byKey[0x30 + i] = TouchMcdu.Sdk.McduKey.Digits[i]; byKey[Vk.Numpad0 + i] = TouchMcdu.Sdk.McduKey.Digits[i]; }
 
         byKey[Vk.Decimal] = "DOT"; byKey[Vk.OemPeriod] = "DOT";
         byKey[Vk.Divide] = "SLASH"; byKey[Vk.OemSlash] = "SLASH";

@@ -140,7 +140,7 @@ public static class BridgeHost
         // Lists the panels of a GlassOut host (host or host:port; defaults to this PC).
         app.MapGet("/api/glassout/panels", async (string? host, HttpContext ctx, IHttpClientFactory http, ILoggerFactory logs, CancellationToken ct) =>
         {
-            string target = string.IsNullOrWhiteSpace(host) ? "localhost:8787" : host;
+            string target = string.IsNullOrWhiteSpace(host) ? $"localhost:{GlassOut.DefaultPort}" : host;
             if (!GlassOut.TryNormalizeHost(target, out string normalized))
                 return Results.BadRequest(new { error = "Invalid GlassOut host. Use host or host:port." });
 

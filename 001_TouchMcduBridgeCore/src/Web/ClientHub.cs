@@ -406,7 +406,7 @@ public sealed class ClientHub : IDisposable
         // A missing unit defaults to 1 and a missing or empty profile to "auto", both for routing
         // and for the held-key entry.
         int unit = message.Unit ?? 1;
-        string profile = string.IsNullOrEmpty(message.Profile) ? "auto" : message.Profile;
+        string profile = string.IsNullOrEmpty(message.Profile) ? KeyRouter.AutoProfile : message.Profile;
 
         // HeldKey compares by value over profile, key id and unit, so the up must carry the same
         // three to clear its down.

@@ -35,7 +35,7 @@ internal static class ExportText
             // A cell is large unless its flag byte shares a bit with the SmallFont mask.
             var large = (bytes[offset + 2] & format.SmallFont) is 0;
             var text = format.Symbols.TryGetValue(letter, out var symbol) ? symbol : letter.ToString();
-            glyphs.Add(new ScreenGlyph(row, column, text, colour, large, Decorated: true));
+            glyphs.Add(new ScreenGlyph(row, column, text, colour, large, Confident: true));
         }
 
         return glyphs;

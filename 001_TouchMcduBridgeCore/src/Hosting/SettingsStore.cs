@@ -20,9 +20,9 @@ public sealed class SettingsStore
     /// Makes Remove and ContainsKey in Upgrade match keys in any letter case.
     /// </summary>
     private static readonly JsonNodeOptions Nodes = new() { PropertyNameCaseInsensitive = true };
-    private string path;
+    private readonly string _path;
 
-    public SettingsStore(string path) => this.path = path;
+    public SettingsStore(string path) => _path = path;
 
     public BridgeSettings Load()
     {
@@ -30,7 +30,7 @@ public sealed class SettingsStore
         {
             // A literal null or an array at the root is not a JsonObject, so defaults are
             // returned.
-            if (!File.Exists(path) || JsonNode.Parse(File.ReadAllText(path), Nodes) is not JsonObject file)
+            if (!File.Exists(_path) || JsonNode.Parse(File.ReadAllText(_path), Nodes) is not JsonObject file)
                 return new BridgeSettings();
             Upgrade(file);
             return JsonSerializer.Deserialize<BridgeSettings>(file, Json) ?? new BridgeSettings();
@@ -54,7 +54,7 @@ public sealed class SettingsStore
 
     public void Save(BridgeSettings settings)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, JsonSerializer.Serialize(settings, Json));
+        Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+        File.WriteAllText(_path, JsonSerializer.Serialize(settings, Json));
     }
 }

@@ -106,8 +106,8 @@ public sealed class MirrorLink : IMirrorLink
 
 		// Unlike Close, both roles get the command, and the combined task completes once every
 		// sent message has finished.
-		var panel = Ask(Toolbar, "stop");
-		if (panel is not null) targets.Add(("the toolbar script", panel));
+		var toolbar = Ask(Toolbar, "stop");
+		if (toolbar is not null) targets.Add(("the toolbar script", toolbar));
 
 		var page = Ask(Page, "stop");
 		if (page is not null) targets.Add(("the Mirror page", page));
@@ -297,19 +297,19 @@ public sealed class MirrorLink : IMirrorLink
 					.ToList();
 
 				_log.LogDebug("Mirror page {Id}: probe {Probe} up to {Limit} found {Count} live views in {Ms} ms ({Timeouts} timed out)",
-					script.Id, id, limit, live.Count, (object?)message.Ms ?? 0, (object?)message.Timeouts ?? 0);
+					script.Id, id, limit, live.Count, message.Ms ?? 0, message.Timeouts ?? 0);
 
 				lock (_gate)
 				{
 					// A missing Ms is stored as 0.
-					script.Probed = new MirrorProbe(id, limit, live, (int)(message.Ms ?? 0));
+					script.Probed = new MirrorProbe(id, limit, live, message.Ms ?? 0);
 				}
 				Update();
 				break;
 
 			// Any page script's report is taken without a field check; missing Settled and Failed
 			// count as false, and Left and Right stay null.
-			case "shown" when (script.Role == Page):
+			case "shown" when script.Role == Page:
 				lock (_gate)
 				{
 					script.Shown = new MirrorShown(

@@ -92,7 +92,7 @@ internal sealed class MirrorReading(IMirrorLink link, IMirrorWindow windows, ILo
 	public ScreenState? StateOf(int unit)
 	{
 		// Takes the session once, so the checks below all see the same one.
-		var s = _s;
+		var s = _session;
 		if (s is null || unit is < 1 or > 2) return null;
 		var half = HalfOf(s, unit);
 		if (s.Text[half] is { } text) return new ScreenState(unit, ScreenStatus.Reading, text.Glyphs);
@@ -107,7 +107,7 @@ internal sealed class MirrorReading(IMirrorLink link, IMirrorWindow windows, ILo
 	/// reading took and kept one (`Step`'s `keepPictures`).
 	public ScreenFrame? PictureOf(int unit)
 	{
-		var s = _s;
+		var s = _session;
 		if (s is null || unit is < 1 or > 2) return null;
 		var half = HalfOf(s, unit);
 		// A half whose text was cleared reports no picture, even if an older frame is still
@@ -115,11 +115,11 @@ internal sealed class MirrorReading(IMirrorLink link, IMirrorWindow windows, ILo
 		return s.Text[half] is not null ? s.Pictures[half] : null;
 	}
 
-	private Session? _s;
+	private Session? _session;
 
 	/// The window the reading belongs to; `Step` makes it a new one when the window or the definition
 	/// changes.
-	public void Forget() => _s = null;
+	public void Forget() => _session = null;
 
 	/// The flight ended: the key press's assignment is forgotten, and the reading's state with it.
 	public void NewFlight()
@@ -127,7 +127,7 @@ internal sealed class MirrorReading(IMirrorLink link, IMirrorWindow windows, ILo
 		// Unlike `NewSimSession`, this keeps `_highest` and `_extra`, so the next probe starts
 		// from the range already learned.
 		_unit1View = null;
-		_s = null;
+		_session = null;
 	}
 
 	/// The simulator went away: every assignment that came with it is forgotten and the reading's
@@ -137,7 +137,7 @@ internal sealed class MirrorReading(IMirrorLink link, IMirrorWindow windows, ILo
 		_highest = null;
 		_extra = 0;
 		_unit1View = null;
-		_s = null;
+		_session = null;
 	}
 
 	/// A key on MCDU `unit` was pressed at `pressedAt`: when only one half's key rows changed since,
@@ -149,7 +149,7 @@ internal sealed class MirrorReading(IMirrorLink link, IMirrorWindow windows, ILo
 		var expired = now - pressedAt > PressExpiry;
 		if (unit is not (1 or 2)) return true;
 
-		var s = _s;
+		var s = _session;
 		// Both views must be shown. Before `PressSettle` has passed the result is `false`, because
 		// `PressSettle` is shorter than `PressExpiry`.
 		if (s is not { Left: { } left, Right: { } right } || now - pressedAt < PressSettle) return expired;
@@ -207,11 +207,11 @@ internal sealed class MirrorReading(IMirrorLink link, IMirrorWindow windows, ILo
 	{
 		_captainHigher = captainOnHigherView;
 
-		var s = _s;
+		var s = _session;
 		// The definition is compared by reference, so a new but equal definition object also
 		// starts a fresh session.
 		if (s is null || s.Handle != window || !ReferenceEquals(s.Definition, definition))
-			_s = s = new Session(window, definition);
+			_session = s = new Session(window, definition);
 
 		// Readable means off every monitor and at `ReadingArea`. `??=` keeps the first moment, so
 		// `ReadDue` measures `Settle` from it, and any other placement restarts that wait.
@@ -308,16 +308,16 @@ internal sealed class MirrorReading(IMirrorLink link, IMirrorWindow windows, ILo
 		var (w, h) = (s.Definition.FrameWidth, s.Definition.FrameHeight);
 		// Candidates are sorted ascending, which makes `Found`, and so Left below Right, ascending
 		// too.
-		var cells = result.Views.Where(v => v.Width == w && v.Height == h).Select(v => v.Number).Order().ToList();
-		s.Candidates = cells;
+		var candidates = result.Views.Where(v => v.Width == w && v.Height == h).Select(v => v.Number).Order().ToList();
+		s.Candidates = candidates;
 		// The probe made the page load views, so the search ends with a reload to let go of them.
 		s.ReloadAfterSearch = true;
 
-		if (cells.Count > 0)
+		if (candidates.Count > 0)
 		{
 			_extra = 0;
 			_log.LogInformation("Probe: live views 0 to {Limit} hold {Count} views ({Ms} ms); {Candidates} of the MCDU's size, {Width}x{Height}: {Numbers}",
-				result.Limit, result.Views.Count, result.Ms, cells.Count, w, h, string.Join(", ", cells));
+				result.Limit, result.Views.Count, result.Ms, candidates.Count, w, h, string.Join(", ", candidates));
 			StartSearch(s);
 			return;
 		}
@@ -410,11 +410,11 @@ internal sealed class MirrorReading(IMirrorLink link, IMirrorWindow windows, ILo
 	private void FinishSearch(Session s, MirrorLinkState page, DateTimeOffset now)
 	{
 		// The lowest two found views, since `Found` is sorted.
-		var left = s.Found.Take(2).ToList();
+		var pair = s.Found.Take(2).ToList();
 		var previous = (s.Left, s.Right);
 		// `first` is taken before the count goes up.
 		var first = s.Searches++ == 0;
-		if (left.Count == 0)
+		if (pair.Count == 0)
 		{
 			// The old pair and its text are dropped, so `StateOf` reports no MCDU.
 			s.Left = s.Right = null;
@@ -430,8 +430,8 @@ internal sealed class MirrorReading(IMirrorLink link, IMirrorWindow windows, ILo
 			return;
 		}
 
-		s.Left = left[0];
-		s.Right = left.Count > 1 ? left[1] : null;
+		s.Left = pair[0];
+		s.Right = pair.Count > 1 ? pair[1] : null;
 		// `Read` uses this to search again for a missing second MCDU.
 		s.NextSearchAt = now + SearchForSecond;
 		var changed = (s.Left, s.Right) != previous;

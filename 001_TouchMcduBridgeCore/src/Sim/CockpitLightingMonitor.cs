@@ -113,14 +113,14 @@ public sealed class CockpitLightingMonitor : IDisposable
 		if (_sim.State != SimConnectionState.Connected) return LightingState.Unknown;
 		var readings = _sim.Readings;
 		// A reading the sim has not reported yields null rather than a level.
-		double? Sq(SimReading reading) => readings.TryGetValue(reading, out var raw) ? reading.Normalize(raw) : null;
-		var key = _lighting?.KeyBacklight is { } k ? Sq(k) : null;
+		double? Level(SimReading reading) => readings.TryGetValue(reading, out var raw) ? reading.Normalize(raw) : null;
+		var key = _lighting?.KeyBacklight is { } k ? Level(k) : null;
 		// Flood lights as one level: the brightest one wins.
-		var flood = (_lighting?.Flood ?? []).Select(Sq).OfType<double>().ToList();
-		var panel = readings.TryGetValue(AmbientLightSensor, out var lux) ? DaylightFromLux(lux) : (double?)null;
+		var flood = (_lighting?.Flood ?? []).Select(Level).OfType<double>().ToList();
+		var daylight = readings.TryGetValue(AmbientLightSensor, out var lux) ? DaylightFromLux(lux) : (double?)null;
 
 		// With no flood value reported, flood is null rather than 0.
-		return new(Round(key), Round(panel), Round(flood.Count > 0 ? flood.Max() : null));
+		return new(Round(key), Round(daylight), Round(flood.Count > 0 ? flood.Max() : null));
 	}
 
 	private static double? Round(double? value) => value is null ? null : Math.Round(value.Value, 2);

@@ -24,7 +24,7 @@ namespace TouchMcdu.Bridge.Core.Mirror;
 /// reading size, closes the Mirror when its window won't stay off or keeps
 /// coming back, and publishes each MCDU unit's screen as read from it.
 /// </summary>
-public sealed partial class MirrorScreenMonitor : BackgroundService, IHostedLifecycleService, IMirrorScreenMonitor
+public sealed class MirrorScreenMonitor : BackgroundService, IHostedLifecycleService, IMirrorScreenMonitor
 {
     /// <summary>
     /// Interval between the window's state checks while it is watched.

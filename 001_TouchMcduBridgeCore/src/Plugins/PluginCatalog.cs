@@ -216,7 +216,7 @@ public sealed class PluginHost(ILogger log) : IPluginHost
 /// The SDK is not loaded again in this context. It is left to the default context, so the plugin and the
 /// host share the same SDK types.
 /// </summary>
-internal sealed partial class PluginLoadContext : AssemblyLoadContext
+internal sealed class PluginLoadContext : AssemblyLoadContext
 {
     /// <summary>
     /// Matched by simple name only, without version or public key.

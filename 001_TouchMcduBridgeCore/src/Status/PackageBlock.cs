@@ -1,6 +1,6 @@
 namespace TouchMcdu.Bridge.Core.Status;
 
-/// <summary>The package block of the body panel (Bridge Design §9.2).</summary>
+/// <summary>The package block of the body panel.</summary>
 /// <param name="Installed">The installed package line (e.g. "3.25.12.0 (Stable)").</param>
 /// <param name="Current">The currently effective package line.</param>
 /// <param name="Primary">Update / Downgrade / Already current.</param>

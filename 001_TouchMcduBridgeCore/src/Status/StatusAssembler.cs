@@ -4,14 +4,14 @@ using TouchMcdu.Bridge.Core.Sim;
 
 namespace TouchMcdu.Bridge.Core.Status;
 
-/// <summary>One aircraft status row (Bridge Design §9.1).</summary>
+/// <summary>One aircraft status row.</summary>
 /// <param name="Label">Row label ("Aircraft", "Profile", …).</param>
 /// <param name="Tone">The row dot's colour.</param>
 /// <param name="Text">The row text.</param>
 public sealed record StatusRow(string Label, StatusTone Tone, string Text);
 
 /// <summary>
-/// The inputs every Status block is built from. "Everything the user sees is derived from these, deterministically" (Pilot-Display assembly §10).
+/// The inputs every Status block is built from. Everything the user sees is derived from these, deterministically.
 /// </summary>
 /// <param name="Sim">The connection level with the game.</param>
 /// <param name="Demo">The demo-data mode switch.</param>

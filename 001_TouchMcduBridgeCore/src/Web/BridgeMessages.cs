@@ -36,7 +36,7 @@ public sealed record StateMessage(
     /// </summary>
     public string T => "state";
 
-    public static StateMessage Build(BridgeInfo info, Plugins.PluginCatalog catalog, ISimConnection sim, int clients)
+    public static StateMessage Build(BridgeInfo info, PluginCatalog catalog, ISimConnection sim, int clients)
     {
         var aircraft = sim.Aircraft;
         // Detect may return null, and the aircraft's profile id is then null. With no aircraft at

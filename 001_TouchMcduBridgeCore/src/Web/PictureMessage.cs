@@ -10,8 +10,7 @@ using TouchMcdu.Bridge.Core.Screen;
 namespace TouchMcdu.Bridge.Core.Web;
 
 /// <summary>
-/// The Bridge → App picture frame of the Remote Screens profile (Requirements §15.2 / WebSocket-
-/// Protocol.md §"PictureMessage").
+/// The Bridge → App picture frame of the Remote Screens profile.
 /// </summary>
 /// <remarks>
 /// Exact wire layout (little-endian — the protocol document's "`UInt16Le`"):

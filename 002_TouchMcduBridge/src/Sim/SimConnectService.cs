@@ -26,7 +26,7 @@ namespace TouchMcdu.Bridge.Sim;
 /// there isn't one. Reports what's there - not whether it suits the device -
 /// and gives the outside world a way in and a way out.
 /// </summary>
-internal sealed partial class SimConnectService : BackgroundService, ISimConnection
+internal sealed class SimConnectService : BackgroundService, ISimConnection
 {
     public SimConnectService(ILogger<SimConnectService> log)
     {
@@ -103,7 +103,7 @@ internal sealed partial class SimConnectService : BackgroundService, ISimConnect
 
     public void Watch(object owner, IReadOnlyCollection<SimReading> readings)
     {
-        bool dynamicChanged;
+        bool changed;
         lock (_readingsGate)
         {
             // The set returned by the owner-keyed watch list becomes the watched set. Bumping
@@ -115,12 +115,12 @@ internal sealed partial class SimConnectService : BackgroundService, ISimConnect
             var kept = _readings
                 .Where(kv => _watched.Contains(kv.Key))
                 .ToImmutableDictionary();
-            dynamicChanged = kept.Count != _readings.Count;
+            changed = kept.Count != _readings.Count;
             _readings = kept;
         }
         // Set even when nothing was dropped, so the session picks up newly watched readings.
         _queued.Set();
-        if (dynamicChanged)
+        if (changed)
         {
             // Raised after the lock is released, so handlers don't run while _readingsGate is
             // held.
@@ -499,7 +499,7 @@ internal sealed partial class SimConnectService : BackgroundService, ISimConnect
                     return;
                 }
                 owner.Log.LogWarning("SimConnect rejected a request: {Exception} (send id {SendId})",
-                    (SIMCONNECT_EXCEPTION)(int)d.dwException, d.dwSendID);
+                    (SIMCONNECT_EXCEPTION)d.dwException, d.dwSendID);
             };
             sc.OnRecvSystemState += (_, d) =>
             {

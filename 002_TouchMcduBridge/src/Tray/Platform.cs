@@ -12,6 +12,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Microsoft.Win32;
 using QRCoder;
+using TouchMcdu.Bridge.Core.Hosting;
 
 namespace TouchMcdu.Bridge.Tray;
 
@@ -41,7 +42,7 @@ internal static class Network
     {
         try
         {
-            var addresses = NetworkInterface.GetAllNetworkInterfaces()
+            return NetworkInterface.GetAllNetworkInterfaces()
                 .Where(n => n.OperationalStatus == OperationalStatus.Up &&
                             n.NetworkInterfaceType is not (NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel))
                 .OrderByDescending(n => n.GetIPProperties().GatewayAddresses
@@ -53,7 +54,6 @@ internal static class Network
                 .Select(a => a.ToString())
                 .Distinct()
                 .ToList();
-            return addresses;
         }
         catch (NetworkInformationException)
         {
@@ -87,7 +87,7 @@ internal static class StartWithWindows
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
     /// <summary>Values written by earlier releases that still get removed.</summary>
-    private static readonly string[] Values = ["TouchMCDU", "SugarMCDU"];
+    private static readonly string[] Values = ["TouchMCDU", LegacyNames.RunValue];
 
     /// <summary>Turns start-with-Windows off, clearing any value an earlier release wrote. Per-user, so no elevation needed.</summary>
     public static bool Remove()

@@ -9,6 +9,7 @@
  */
 using TouchMcdu.Bridge.Core.Hosting;
 using TouchMcdu.Bridge.Core.Plugins;
+using TouchMcdu.Bridge.Core.Sim;
 using TouchMcdu.Bridge.Input;
 
 namespace TouchMcdu.Bridge.Tray;
@@ -117,7 +118,7 @@ internal sealed class TrayContext : ApplicationContext
     private void UpdateTooltip()
     {
         var sim = _runtime.Sim;
-        var status = sim.State == TouchMcdu.Bridge.Core.Sim.SimConnectionState.Connected
+        var status = sim.State == SimConnectionState.Connected
             ? "MSFS connected"
             : "Waiting for MSFS";
         var detected = _runtime.Catalog.Detect(sim.Aircraft);
